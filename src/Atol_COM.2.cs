@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Net.Sockets;
-using System.Windows.Forms;
-using Unit;
 using System.Runtime.CompilerServices;
 using Microsoft.CSharp.RuntimeBinder;
 using SixLabors.ImageSharp;

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Atol.Drivers10.Fptr;
 
 namespace NordeTo
 {

@@ -4,9 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using KkmCommon;
-using ObjectForSerialization;
-using PrintData;
 using System.Drawing;
 using ZXing;
 

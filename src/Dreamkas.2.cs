@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Unit;
 using System.Text;
 using System.IO.Ports;
 using Newtonsoft.Json;
-using System.Windows.Forms;
 using Newtonsoft.Json.Serialization;
 using System.Linq;
 

@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using System.Web;
 using System.Text;
-using System.Web.UI;
 using System.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Atol.Drivers10.Fptr;
 
 namespace NordeTo
 {
