@@ -14,14 +14,15 @@ namespace NordeTo.Stubs
                 Console.Error.WriteLine("usage: stubs <atol|dreamkas|microteh> <port>");
                 return 2;
             }
-            IDisposable stub;
-            switch (args[0].ToLowerInvariant())
+            // "atol" → AtolStub, "dreamkas" → DreamkasStub, "microteh" → MicrotehStub.
+            string name = args[0].ToLowerInvariant();
+            Type type = Type.GetType("NordeTo.Stubs." + char.ToUpperInvariant(name[0]) + name.Substring(1) + "Stub");
+            if (type == null)
             {
-                case "atol": stub = new AtolStub(port); break;
-                case "dreamkas": stub = new DreamkasStub(port); break;
-                case "microteh": stub = new MicrotehStub(port); break;
-                default: Console.Error.WriteLine("unknown device: " + args[0]); return 2;
+                Console.Error.WriteLine("unknown device: " + args[0]);
+                return 2;
             }
+            var stub = (IDisposable)Activator.CreateInstance(type, port);
             Console.WriteLine(args[0] + " stand-in on 127.0.0.1:" + port + " (Ctrl+C stops it)");
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
