@@ -448,6 +448,7 @@ namespace NordeTo
 
                 #endregion
 
+                Kkm.OFD_Error = sb.ToString();
                 if (Kkm.OFD_Error == "\r\n") Kkm.OFD_Error = "";
 
                 #endregion

@@ -137,13 +137,13 @@ namespace NordeTo
 
             bool CorectionCheck = false;
 
-
+            MemoryStream mStream6; BinaryWriter streamIn6; byte[] retBuf;
             if (DataCommand.IsFiscalCheck)
             {
                 // Builds the open-receipt command, which holds a flags byte followed by the
                 // operation type.
-                MemoryStream mStream6 = new MemoryStream();
-                BinaryWriter streamIn6 = new BinaryWriter(mStream6);
+                mStream6 = new MemoryStream();
+                streamIn6 = new BinaryWriter(mStream6);
 
                 // Flag value 4 opens the receipt without printing. NotPrint must have a value
                 // here, because .Value throws on null.
@@ -217,7 +217,7 @@ namespace NordeTo
 
                 streamIn6.Write(bTypeCheck); // Тип / Операция 
                 // The open command may wait up to 60 s for the device.
-                byte[] retBuf = RunCommand(146, mStream6, true, 0, 60000); // Открыть чек
+                retBuf = RunCommand(146, mStream6, true, 0, 60000); // Открыть чек
                 if (IsCommandBad(RezultCommand, retBuf, IsOpen, false, "Не удалось открыть регистрацию чека"))
                     return;
 
