@@ -454,7 +454,12 @@ namespace NordeTo.Stubs
                     if (Paid < Total) return Err(ErrSum);
                     byte Operation = new byte[] { 0, 1, 3, 0, 2, 4, 0, 1, 3, 2, 4 }[ReceiptType];
                     long CashIn = Payments.GetValueOrDefault((byte)1) - (Paid - Total);
-                    CashBalance += Operation == 1 || Operation == 4 ? CashIn : -CashIn;
+                    if (Operation == 2 || Operation == 3)
+                    {
+                        if (CashIn > CashBalance) return Err(ErrSum);
+                        CashIn = -CashIn;
+                    }
+                    CashBalance += CashIn;
                     ReceiptNumber++; ShiftReceiptNumber++;
                     AddDocument(3, Operation, Total);
                     ReceiptOpen = false; SubMode = 0; Items.Clear(); Payments.Clear();
