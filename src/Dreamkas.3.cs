@@ -285,8 +285,9 @@ namespace NordeTo
         }
 
         /// <summary>
-        /// Reads the receipt number (field 6 of command 3) and the shift number. A failed read
-        /// leaves 0, and the result is written only for the flags requested.
+        /// Reads the receipt number (field 6 of command 3), the shift number and, into
+        /// OldSessionCheckNumber, the receipt number in the shift. A failed read leaves 0, and
+        /// the result is written only for the flags requested.
         /// </summary>
         public override void GetCheckAndSession(Unit.RezultCommandKKm RezultCommand, bool IsSessionNumber = true, bool IsCheckNumber = true)
         {
@@ -302,6 +303,7 @@ namespace NordeTo
             if (!IsCommandBad(null, Answer, false, false, "Не удалось получить номер чека"))
             {
                 SessionNumber = IntFromStream(Answer[4]);
+                OldSessionCheckNumber = longFromStream(Answer[5]);
             }
 
             if (IsSessionNumber)

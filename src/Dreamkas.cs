@@ -138,7 +138,7 @@ namespace NordeTo
                     // Reasons 0 to 3 do not count as a storage failure here. Higher values are
                     // split into the bits 0x4, 0x8 and 0x10, and their texts are joined into one
                     // message.
-                    if (FnCodeRejection > 3 && !item.AcceptOnBad)
+                    if (FnCodeRejection > 3)
                     {
                         string er = "Код маркировки не прошел проверку в ФН - ";
                         if ((FnCodeRejection & 0x00000004) > 0) er += "ФН не содержит ключ проверки кода проверки этого КМ";
