@@ -87,7 +87,7 @@ namespace NordeTo
                     Rez.Add(Encoding.ASCII.GetString(Ans.ToArray(), 2, 2));
                     Rez.Add(Encoding.ASCII.GetString(Ans.ToArray(), 4, 2));
                     string Body = e886.GetString(Ans.ToArray(), 6, Ans.Count - 7);
-                    if (Body.EndsWith("\x1C")) Body = Body.Substring(0, Body.Length - 1);
+                    if (Body.EndsWith('\x1C')) Body = Body.Substring(0, Body.Length - 1);
                     if (Ans.Count > 7) Rez.AddRange(Body.Split('\x1C'));
                     PortLogs.Read(string.Join("|", Rez));
                     if (Rez[2] != "00") CreateTextError(Rez[2], "");
@@ -303,7 +303,7 @@ namespace NordeTo
                     case 1077: FP = Convert.ToInt64(Resp[3].Substring(12, 8), 16).ToString(); break;
                 }
             }
-            return "t=" + Date.ToString("yyyyMMdd'T'HHmm") + (IsCheck ? "&s=" + DecimalToStream(Sum / 100M) : "")
+            return "t=" + Date.ToString("yyyyMMdd'T'HHmm") + (IsCheck ? "&s=" + (Sum / 100M).ToString("0.00", CultureInfo.InvariantCulture) : "")
                 + "&fn=" + Kkm.Fn_Number + "&i=" + NumFD + "&fp=" + FP + (IsCheck ? "&n=" + TypeDoc : "");
         }
 

@@ -5,7 +5,8 @@
 // every number, sum and document field comes from the commands received.
 // Layout chosen here where the first commit fixes none: table 1 index f = characters per line in
 // font f, table 2 index 0 = printable width in dots; 4Bh prints a raster (bytes per row, rows,
-// hex); 32h cancels the open document; 00h [5] = type of the open document (0 = none).
+// hex); 41h prints a barcode (type, text); 32h cancels the open document; 00h [5] = type of the
+// open document (0 = none).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -225,7 +226,7 @@ namespace NordeTo.Stubs
             int cmd = int.Parse(Encoding.ASCII.GetString(f, 6, 2), NumberStyles.HexNumber);
             string body = Cp866.GetString(f, 8, etx - 8);
             var fields = body.Split((char)FS).ToList();
-            if (fields.Count > 0 && body.EndsWith(((char)FS).ToString())) fields.RemoveAt(fields.Count - 1);
+            if (fields.Count > 0 && body.EndsWith((char)FS)) fields.RemoveAt(fields.Count - 1);
             if (body == "") fields.Clear();
 
             string code = "00";
@@ -501,6 +502,19 @@ namespace NordeTo.Stubs
                     int bytes = Int(F(f, 0)), rows = Int(F(f, 1));
                     Need(bytes > 0 && rows > 0 && bytes * 8 <= int.Parse(tables["2/0"], Inv) && F(f, 2).Length == bytes * rows * 2, "03");
                     Printed.Add("[raster " + (bytes * 8) + "x" + rows + "]");
+                    return new string[0];
+                }
+                case 0x41:
+                {
+                    // Barcode: 0 EAN13, 1 CODE39, 2 CODE128, 3 PDF417, 4 QR, then the text.
+                    int type = Int(F(f, 0));
+                    string text = F(f, 1);
+                    bool ok = type == 0 ? (text.Length == 12 || text.Length == 13) && text.All(char.IsDigit)
+                        : type == 1 ? text.Length > 0 && text.All(ch => "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-. $/+%".IndexOf(ch) >= 0)
+                        : type == 2 ? text.Length > 0 && text.All(ch => ch >= ' ' && ch <= '~')
+                        : (type == 3 || type == 4) && text.Length > 0;
+                    Need(ok, "03");
+                    Printed.Add("[barcode " + type + " " + text + "]");
                     return new string[0];
                 }
                 case 0x57:
