@@ -146,7 +146,8 @@ namespace NordeTo
                         if ((FnCodeRejection & 0x00000010) > 0) er += "Внутренняя ошибка в ФН при проверке этого КМ";
                         if (!item.AcceptOnBad)
                         {
-                            IsCommandBad(RezultCommand, null, IsOpen, true, er);
+                            Error = er;
+                            IsCommandBad(RezultCommand, null, IsOpen, true);
                             return;
                         }
                         // With AcceptOnBad the storage rejection does not stop the item. Its text

@@ -100,7 +100,8 @@ namespace NordeTo
                 public int Department;
                 public string EAN13 = "";
                 public string MeasurementUnit = "";
-                public int? MeasureOfQuantity;
+                // FFD 1.2 measure (tag 2108): 0 = pieces.
+                public int? MeasureOfQuantity = 0;
                 public int? PackageQuantity;
                 public int? SignCalculationObject;
                 public int? SignMethodCalculation;

@@ -199,9 +199,9 @@ public class DreamkasTests
         var kkt = Driver(stub);
         var rezult = Validate(stub, kkt, CodeWithoutTails, false);
 
-        // The refusal stops before any result or acceptance. (The first commit hands IsCommandBad
-        // no error there, so Status stays unset and no text comes back.)
-        Assert.NotEqual(Unit.ExecuteStatus.Ok, rezult.Status);
+        // The refusal stops before any result or acceptance, with the FN's reason.
+        Assert.Equal(Unit.ExecuteStatus.Error, rezult.Status);
+        Assert.StartsWith("Код маркировки не прошел проверку в ФН - Проверка невозможна", rezult.Error);
         Assert.Empty(rezult.MarkingCodeValidation);
         Assert.Equal("1", Assert.Single(Sent(stub, 0x79)).Fields[0]);
     }
