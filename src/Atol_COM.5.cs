@@ -337,16 +337,18 @@ namespace NordeTo
             return ValueFromAnswer(buf, 2 + Offset, Type, Len, false);
         }
 
-        /// <summary>Reads a field of a settings table (46h: table, row, field; BCD). NullOnError
+        /// <summary>Reads a field of a settings table (46h: table, row (2 bytes), field; binary,
+        /// high byte first: field numbers reach past 99). NullOnError
         /// gives null for a failed read; ZeroEnds ends a text at its first zero byte.</summary>
         public dynamic GetValueInTable(int Table, int Row, int Field, Type Type, int Len = 0, bool NullOnError = false, bool ZeroEnds = false)
         {
             Error = "";
             var ms = new MemoryStream();
             var W = new BinaryWriter(ms);
-            IntToStream(W, Table, 1, false);
-            IntToStream(W, Row, 2, false);
-            IntToStream(W, Field, 1, false);
+            W.Write((byte)Table);
+            W.Write((byte)(Row >> 8));
+            W.Write((byte)Row);
+            W.Write((byte)Field);
             byte[] buf = RunCommand(0x46, ms, true, 0, 5001);
             if (IsCommandBad(null, buf, false, false, "Не удалось прочитать таблицу " + Table, false))
             {

@@ -391,8 +391,8 @@ namespace NordeTo.Stubs
                         .Concat(Cp866.GetBytes("АТОЛ stand-in")).ToArray());
                 case 0x91: return Register(P[0]);
                 case 0x46:
-                    if (FromBcd(P, 0, 1) == 2 && FromBcd(P, 3, 1) == 123) return Ok((byte)FfdVersion);
-                    return Tables.TryGetValue(((int)FromBcd(P, 0, 1), (int)FromBcd(P, 1, 2), (int)FromBcd(P, 3, 1)), out var Val)
+                    if (P[0] == 2 && P[3] == 123) return Ok((byte)FfdVersion);
+                    return Tables.TryGetValue((P[0], (P[1] << 8) + P[2], P[3]), out var Val)
                         ? Ok(Val) : Err(ErrModel);
                 case 0xA4: return Fn(P);
                 case 0xE8: // реквизит: флаги, блок, TLV (хранится только для чтения из Received)

@@ -55,9 +55,13 @@ public class AtolTests
     public void RegisterCheck_SaleOnNewModelFfd12()
     {
         using var stub = new AtolStub(0);
-        var rezult = Run(Driver(stub), new Unit.DataCommand
+        var kkt = Driver(stub);
+        // Reads the allowed tax systems ("0,2"); the receipt names none, so the device's
+        // default (table 2, field 110: bit 2) is taken.
+        kkt.GetDataKKT(new Unit.DataCommand(), new Unit.RezultCommandKKm());
+        var rezult = Run(kkt, new Unit.DataCommand
         {
-            IsFiscalCheck = true, TaxVariant = "0", CashierName = "Иванов",
+            IsFiscalCheck = true, CashierName = "Иванов",
             CheckStrings = new[] { Text("Спасибо"), Item("Молоко", 2, 150m, 300m) },
             ElectronicPayment = 100m, Cash = 250m
         });
@@ -71,7 +75,7 @@ public class AtolTests
         Assert.Equal(new byte[] { 2, 1 }, Sent(stub, 0x99).Select(c => c.Params[1]));
         Assert.Equal(Bcd(25000, 5), Sent(stub, 0x99)[1].Params.Skip(2));
         Assert.Contains(1021, Tags(stub));
-        Assert.Contains(1055, Tags(stub));
+        Assert.Equal(new byte[] { 4 }, Sent(stub, 0xE8).Where(c => (c.Params[2] | c.Params[3] << 8) == 1055).Select(c => c.Params[6]).Distinct());
         Assert.Single(Sent(stub, 0x4A));
         Assert.Equal(20000, stub.CashBalance); // 250 cash less 50 change
 
