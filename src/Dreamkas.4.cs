@@ -156,12 +156,12 @@ namespace NordeTo
         /// <summary>
         /// Reads what the other jobs rely on: line widths by font (table 1, index = font), the
         /// fiscal data (ReadStatusOFD, in full on the first pass or when Reread), the tax rate
-        /// indexes and the shift state. IsInit is set only when all of it was read.
+        /// indexes and, first, the shift state. IsInit is set only when all of it was read.
         /// </summary>
         public void ProcessInitDevice(bool Reread = false, bool ReadInfoReg = false)
         {
-            string[] Resp = RunCommand(0x00, new string[0]);
-            if (IsCommandBad(null, Resp, false, false, "ККМ не подключена!")) return;
+            GetSessionStatus();
+            if (Error != "") return;
             for (int Font = 0; Font < 8; Font++)
                 PrintingWidth[Font] = GetValueInTable(1, Font, typeof(int));
             if (Error != "") return;
@@ -172,8 +172,6 @@ namespace NordeTo
             // The register's rate indexes come in the order of its counters (78h 23): 20%, 10%,
             // 0%, no VAT, 20/120, 10/110.
             Nalogs = new Dictionary<int, byte>() { { 20, 0 }, { 10, 1 }, { 0, 2 }, { -1, 3 }, { 120, 4 }, { 110, 5 } };
-            GetSessionStatus();
-            if (Error != "") return;
             IsInit = true;
             IsInitDate = DateTime.Now;
         }
@@ -217,8 +215,7 @@ namespace NordeTo
         public bool SetValueInTable(int Table, int Index, object Value, int TimeOut = 0)
         {
             string Text = Value is int ? IntToStream((int)Value) : Value is decimal ? DecimalToStream((decimal)Value) : Convert.ToString(Value, CultureInfo.InvariantCulture);
-            string[] Resp = TimeOut > 0 ? RunCommand(0x12, new string[] { IntToStream(Table), IntToStream(Index), Text }, TimeOut)
-                                        : RunCommand(0x12, new string[] { IntToStream(Table), IntToStream(Index), Text });
+            string[] Resp = RunCommand(0x12, new string[] { IntToStream(Table), IntToStream(Index), Text }, TimeOut > 0 ? TimeOut : 10000);
             return !IsCommandBad(null, Resp, false, false, "Не удалось записать настройку " + Table + "/" + Index);
         }
 
@@ -319,7 +316,7 @@ namespace NordeTo
             {
                 int Dots = GetValueInTable(2, 0, typeof(int));
                 if (Error != "" || Dots <= 0) throw new Exception(Error);
-                using (Image<Rgba32> Img = Image.Load<Rgba32>(Convert.FromBase64String(PrintImage.Image)))
+                using (Image<Rgba32> Img = BarCode.ImageFromBase64(PrintImage.Image))
                 {
                     if (Img.Width > Dots) Img.Mutate(x => x.Resize(Dots, 0));
                     int BytesRow = (Img.Width + 7) / 8;
@@ -335,9 +332,7 @@ namespace NordeTo
                                 {
                                     int X = Bt * 8 + Bit;
                                     if (X >= Img.Width) continue;
-                                    Rgba32 P = Img[X, Y];
-                                    double Light = 1 - P.A / 255.0 * (1 - (0.299 * P.R + 0.587 * P.G + 0.114 * P.B) / 255.0);
-                                    if (Light < 0.5) Val |= 0x80 >> Bit;
+                                    if (BarCode.GetBrightness(Img[X, Y]) < 0.5) Val |= 0x80 >> Bit;
                                 }
                                 Hex.Append(Val.ToString("X2"));
                             }
