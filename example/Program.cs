@@ -92,12 +92,12 @@ public static class Program
         {
             driver.Error = ex.InnerException.Message;
         }
-        // A job that returned without a status failed; its reason is in the driver's Error.
+        // A job that returned without a status failed; its reason is in the driver's Error, and so
+        // is that of a job that set Status Error but left the result's Error empty.
         if (rezult.Status == null)
-        {
             rezult.Status = Unit.ExecuteStatus.Error;
+        if (rezult.Status == Unit.ExecuteStatus.Error && string.IsNullOrEmpty(rezult.Error))
             rezult.Error = driver.Error;
-        }
         Console.WriteLine(JsonConvert.SerializeObject(rezult, Formatting.Indented, new Newtonsoft.Json.Converters.StringEnumConverter()));
         if (driver.Warning != "")
             Console.WriteLine("Warning: " + driver.Warning);

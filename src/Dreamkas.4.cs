@@ -157,23 +157,32 @@ namespace NordeTo
         /// Reads what the other jobs rely on: line widths by font (table 1, index = font), the
         /// fiscal data (ReadStatusOFD, in full on the first pass or when Reread), the tax rate
         /// indexes and, first, the shift state. IsInit is set only when all of it was read.
+        /// Opens the port when it is closed and closes it again only if it opened it.
         /// </summary>
         public void ProcessInitDevice(bool Reread = false, bool ReadInfoReg = false)
         {
-            GetSessionStatus();
-            if (Error != "") return;
-            for (int Font = 0; Font < 8; Font++)
-                PrintingWidth[Font] = GetValueInTable(1, Font, typeof(int));
-            if (Error != "") return;
-            MaxPrintingWidth = PrintingWidth[0];
-            Kkm.PrintingWidth = PrintingWidth[0];
-            if (Reread || !OfdStatusFullRead) ReadStatusOFD(true, ReadInfoReg, true);
-            if (Error != "") return;
-            // The register's rate indexes come in the order of its counters (78h 23): 20%, 10%,
-            // 0%, no VAT, 20/120, 10/110.
-            Nalogs = new Dictionary<int, byte>() { { 20, 0 }, { 10, 1 }, { 0, 2 }, { -1, 3 }, { 120, 4 }, { 110, 5 } };
-            IsInit = true;
-            IsInitDate = DateTime.Now;
+            bool IsOpen = PortOpen();
+            try
+            {
+                GetSessionStatus();
+                if (Error != "") return;
+                for (int Font = 0; Font < 8; Font++)
+                    PrintingWidth[Font] = GetValueInTable(1, Font, typeof(int));
+                if (Error != "") return;
+                MaxPrintingWidth = PrintingWidth[0];
+                Kkm.PrintingWidth = PrintingWidth[0];
+                if (Reread || !OfdStatusFullRead) ReadStatusOFD(true, ReadInfoReg, true);
+                if (Error != "") return;
+                // The register's rate indexes come in the order of its counters (78h 23): 20%, 10%,
+                // 0%, no VAT, 20/120, 10/110.
+                Nalogs = new Dictionary<int, byte>() { { 20, 0 }, { 10, 1 }, { 0, 2 }, { -1, 3 }, { 120, 4 }, { 110, 5 } };
+                IsInit = true;
+                IsInitDate = DateTime.Now;
+            }
+            finally
+            {
+                if (IsOpen) PortClose();
+            }
         }
 
         /// <summary>SessionOpen from the state bits of 00h: 1 closed, 2 open, 3 over 24 hours.</summary>

@@ -14,13 +14,6 @@ namespace NordeTo
         public override void ValidationMarkingCode(DataCommand DataCommand, RezultMarkingCodeValidation RezultCommand, bool InCheck = false)
         {
             base.ValidationMarkingCode(DataCommand, RezultCommand, false);
-            // FfdVersion below 4 means the register is on a fiscal data format older than 1.2,
-            // which has no marking code checks, so the method stops before touching the port.
-            if (Kkm.FfdVersion < 4)
-            {
-                Error = "ККТ не поддерживает формат ФФД 1.2 и выше";
-                return;
-            }
             string[] Value = null;
             Error = "";
             bool IsOpen = PortOpen();
@@ -41,6 +34,15 @@ namespace NordeTo
 
             if (IsCommandBad(RezultCommand, Value, IsOpen))
             {
+                return;
+            }
+            // FfdVersion below 4, as init read it, means the register is on a fiscal data format
+            // older than 1.2, which has no marking code checks, so the method stops here and
+            // closes the port it opened.
+            if (Kkm.FfdVersion < 4)
+            {
+                Error = "ККТ не поддерживает формат ФФД 1.2 и выше";
+                if (IsOpen) PortClose();
                 return;
             }
 
@@ -460,8 +462,8 @@ namespace NordeTo
         }
 
         /// <summary>
-        /// Returns the printable width that device init loaded. Init runs without opening the port
-        /// here, and the width is returned as Ok even if init set Error.
+        /// Returns the printable width that device init loaded. Init opens the port itself, and the
+        /// width is returned as Ok even if init set Error.
         /// </summary>
         public override void GetLineLength(DataCommand DataCommand, RezultCommandKKm RezultCommand)
         {

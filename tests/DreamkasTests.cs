@@ -169,7 +169,6 @@ public class DreamkasTests
 
     private static Unit.RezultMarkingCodeValidation Validate(DreamkasStub stub, Dreamkas kkt, string code, bool acceptOnBad)
     {
-        Run(kkt.GetDataKKT);
         var rezult = new Unit.RezultMarkingCodeValidation();
         var data = new DC { GoodCodeDatas = { new DC.GoodCodeData { Name = "Туфли", BarCode = "b", TryBarCode = code, AcceptOnBad = acceptOnBad } } };
         kkt.ValidationMarkingCode(data, rezult);
@@ -219,6 +218,18 @@ public class DreamkasTests
         Assert.Equal(4u, t.ValidationResult);
         Assert.Contains("ОИСМ: проверка отрицательная", t.DecryptionResult);
         Assert.Equal("1", Sent(stub, 0x79).Single(r => r.Fields[0] == "2").Fields[1]);
+    }
+
+    [Fact]
+    public void ValidationMarkingCode_BelowFfd12_IsRefusedOnceTheDeviceIsRead()
+    {
+        using var stub = new DreamkasStub(0) { FfdVersion = 2 };
+        var kkt = Driver(stub);
+        var rezult = Validate(stub, kkt, GoodCode, false);
+
+        Assert.Equal("ККТ не поддерживает формат ФФД 1.2 и выше", kkt.Error);
+        Assert.Empty(Sent(stub, 0x79));
+        Assert.False(kkt.IsPortOpen);
     }
 
     [Fact]
@@ -321,9 +332,7 @@ public class DreamkasTests
     {
         using var stub = new DreamkasStub(0);
         stub.SetTable(1, 0, "42");
-        var kkt = Driver(stub);
-        Run(kkt.XReport);
-        var rezult = Run(kkt.GetLineLength);
+        var rezult = Run(Driver(stub).GetLineLength);
 
         Assert.Equal(Unit.ExecuteStatus.Ok, rezult.Status);
         Assert.Equal(42, rezult.LineLength);
