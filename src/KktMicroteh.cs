@@ -41,6 +41,8 @@ namespace NordeTo
                 catch (Exception ex)
                 {
                     Error = "Не удалось скопировать файл прошивки: " + ex.Message;
+                    // The new temp folder goes here too, as the finally block below is not reached.
+                    try { Directory.Delete(me_Temp, true); } catch (Exception) { }
                     // The return skips base.DoAdditionalAction, so a failed firmware step does not
                     // pass on to the base handling.
                     return;
@@ -50,7 +52,7 @@ namespace NordeTo
                     //отправка файла прошивки
                     try
                     {
-                        WebClient me_Client = new WebClient();
+                        using WebClient me_Client = new WebClient();
                         var me_Url = "http://" + SetPort.IP + ":" + SetPort.Port + "/" + "upload.html";
 
                         me_Client.UploadFile(me_Url, "POST", me_Path);
@@ -128,7 +130,7 @@ namespace NordeTo
                     return me_RezultJson;
                 }
 
-                var me_Client = new HttpClient(new HttpClientHandler
+                using var me_Client = new HttpClient(new HttpClientHandler
                 {
                     AllowAutoRedirect = false,
                 });
@@ -234,6 +236,7 @@ namespace NordeTo
 
             if ((Error == "") && (me_Task.Result.StatusCode != HttpStatusCode.OK))
                 Error = "Ошибка передачи данных на/из ККТ";
+            me_Task.Result.Dispose();
             if (Error != "")
             {
                 // ErrorCode 0 and 1004 add no detail to the message.
@@ -242,10 +245,10 @@ namespace NordeTo
             }
 
 
-            // Waits until the device finishes the command. It polls prnstatus once a second for at
-            // most 90 tries, and always makes at least two calls, because the first good reply is
-            // not trusted. After 90 failed tries it returns anyway, with Error cleared.
-            if ((Url == "SetParam") || ((Url == "Transaction") && (NameDoc.IndexOf("fiscal") == 0))) //ждем обработки команды
+            // Waits until the device finishes a command that did not fail. It polls prnstatus once a
+            // second for at most 90 tries, and always makes at least two calls, because the first
+            // good reply is not trusted. After 90 failed tries it returns with the last poll's Error.
+            if ((Error == "") && ((Url == "SetParam") || ((Url == "Transaction") && (NameDoc.IndexOf("fiscal") == 0)))) //ждем обработки команды
             {
                 System.Threading.Thread.Sleep(1000);
 
@@ -256,7 +259,10 @@ namespace NordeTo
                     Data = RunCommand("prnstatus.js", "prnstatus");
                     if (IsCommandBad(null, Data, "ККМ не подключена!"))
                     {
-                        // A failed poll clears Error, so it does not hide a later good status.
+                        // A failed poll clears Error, so it does not hide a later good status; the
+                        // last one keeps it, so a device that never gets ready is not shown as done.
+                        if (i == 89)
+                            break;
                         Error = "";
                         System.Threading.Thread.Sleep(1000);
                     }

@@ -18,7 +18,7 @@ namespace NordeTo.Stubs
     public class MicrotehStub : IDisposable
     {
         private readonly HttpListener Listener = new HttpListener();
-        private readonly Dictionary<string, (int Code, string Message)> NextErrors = new Dictionary<string, (int, string)>();
+        private readonly Dictionary<string, (int Code, string Message, int Status)> NextErrors = new Dictionary<string, (int, string, int)>();
         private int BusyLeft;
 
         public int Port { get; }
@@ -37,10 +37,10 @@ namespace NordeTo.Stubs
         }
 
         // The next request to this path ("Command", "SetParam", "Transaction") answers this error;
-        // code -1 drops the connection instead of answering.
-        public void SetError(string path, int code, string message)
+        // code -1 drops the connection instead of answering; status is the answer's HTTP status.
+        public void SetError(string path, int code, string message, int status = 200)
         {
-            lock (NextErrors) NextErrors[path] = (code, message);
+            lock (NextErrors) NextErrors[path] = (code, message, status);
         }
 
         // The next polls of /prnstatus.js answer "busy" (ErrorCode 1) this many times.
@@ -100,7 +100,7 @@ namespace NordeTo.Stubs
                         if (NextErrors.TryGetValue(path, out var err))
                         {
                             NextErrors.Remove(path);
-                            (code, message) = err;
+                            (code, message, ctx.Response.StatusCode) = err;
                             if (code == -1)
                             {
                                 // Promises a body and breaks off after two bytes of it.

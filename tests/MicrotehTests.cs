@@ -108,5 +108,18 @@ public class MicrotehTests
         // A document that is not fiscal is not waited for.
         kkt.RunCommand("Transaction", "nonfiscalDocument", new Dictionary<string, object>());
         Assert.Equal(3, stub.Received.Count(r => r.StartsWith("GET /prnstatus.js")));
+        // Every exchange lets its connection go: the register holds none of them open.
+        Assert.DoesNotContain(File.ReadAllLines("/proc/net/tcp"), l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries) is var f
+            && f[1].EndsWith(":" + stub.Port.ToString("X4")) && f[3] == "01");
+    }
+
+    [Fact]
+    public void FiscalTransaction_Refused_KeepsTheError()
+    {
+        using var stub = new MicrotehStub(0);
+        var kkt = Driver(stub.Port);
+        stub.SetError("Transaction", 5, "Смена превысила 24 часа", 500);
+        kkt.RunCommand("Transaction", "fiscalDocument", new Dictionary<string, object> { { "Total", 100 } }, true);
+        Assert.Equal("(500) ( 5-Смена превысила 24 часа )", kkt.Error);
     }
 }
