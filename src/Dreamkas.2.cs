@@ -100,12 +100,11 @@ namespace NordeTo
             if (DataCommand.RegKkmOfd.Command == "Open" || DataCommand.RegKkmOfd.Command == "ChangeFN" || DataCommand.RegKkmOfd.Command == "ChangeOrganization" || DataCommand.RegKkmOfd.Command == "ChangeKkm" || DataCommand.RegKkmOfd.Command == "ChangeOFD")
             {
                 string[] prm;
-                // The array size follows the requested SetFfdVersion, but which slots get filled
-                // follows Kkm.FfdSupportVersion; slots 8 to 17 need at least 18 entries and slots
-                // 18 to 19 need 20.
-                if (DataCommand.RegKkmOfd.SetFfdVersion == 1)
+                // The array size follows Kkm.FfdSupportVersion, as do the slots filled below:
+                // slots 8 to 17 need at least 18 entries and slots 18 to 19 need 20.
+                if (Kkm.FfdSupportVersion == 1)
                     prm = new string[8];
-                else if (DataCommand.RegKkmOfd.SetFfdVersion <= 3)
+                else if (Kkm.FfdSupportVersion <= 3)
                     prm = new string[18];
                 else
                     prm = new string[20];

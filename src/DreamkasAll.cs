@@ -45,7 +45,7 @@ namespace NordeTo {
 				RezultCommand.MarkingCodeValidation=MarkingCodeValidationFromCheck(DataCommand,true);
 				// A marking-code check that leaves an error stops the whole receipt before
 				// anything is opened on the device.
-				if (Error!="") return;
+				if (IsCommandBad(RezultCommand,null,op,false,"")) return;
 			}
 
 			if (DataCommand.IsFiscalCheck) GetCheckAndSession(RezultCommand,true,true);
@@ -365,7 +365,7 @@ namespace NordeTo {
 							if (IsCommandBad(null,invite,false ,false,"")) {
 								// Response code "03" triggers a retry with the shorter field set.
 								// This drops measure, country, customs declaration and excise. Any
-								// other failure on the first attempt is not reported here.
+								// other failure on the first attempt stops the receipt.
 								if ((invite!=null)&&(invite[2]=="03")) {
 									Error="";
 									invite=RunCommand(0x42,new string[] { PrintString.Register.Name, 
@@ -383,7 +383,7 @@ namespace NordeTo {
 
 										  },10000); 
 									if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось зарегистрировать фискальную строку")) return;
-								}
+								} else if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось зарегистрировать фискальную строку")) return;
 							}
 							//---------------------------------------------------------------------------------
 							if (reg.StSkidka!="") {
@@ -531,6 +531,7 @@ namespace NordeTo {
 				if (DataCommand.Credit!=0) invite=RunCommand(0x47,new string[]{"14",  DecimalToStream(DataCommand.Credit), "" },10000);
 				//------------------#1217 Сумма по чеку (БСО) встречным предоставлением---------------
 				if (DataCommand.CashProvision!=0) invite=RunCommand(0x47,new string[]{"15",DecimalToStream(DataCommand.CashProvision), "" },10000);
+				if (IsCommandBad(RezultCommand,null,op,true,"Не удалось передать оплату")) return;
 				// Закрытие документа (чека)
 				//Frm_0x31
 				invite=RunCommand(0x31,new string[]{
@@ -547,7 +548,7 @@ namespace NordeTo {
 					},10000);
 				if (IsCommandBad(null,invite,false ,false,"")) {
 					// As with item lines, code "03" retries closing without the buyer,
-					// user-attribute and machine fields.
+					// user-attribute and machine fields; any other failure stops the receipt.
 					if ((invite!=null)&&(invite[2]=="03")) {
 						Error="";
 						invite=RunCommand(0x31,new string[]{
@@ -557,7 +558,7 @@ namespace NordeTo {
 							DataCommand.PlaceMarket==null?"":DataCommand.PlaceMarket// Адрес интернет-магазина
 						},10000);
 						if (IsCommandBad(RezultCommand,invite,op,true,"Ошибка при закрытии чека:")) return; 
-					}
+					} else if (IsCommandBad(RezultCommand,invite,op,true,"Ошибка при закрытии чека:")) return;
 				}
 				// Field 3 of the close response is the receipt number. It is parsed as a number
 				// and throws if it is not numeric.

@@ -103,6 +103,41 @@ public class DreamkasTests
     }
 
     [Fact]
+    public void RegisterCheck_DeviceRefusals_StopTheReceiptWithTheirReason()
+    {
+        // A refused item line, payment or close: reported, the receipt cancelled, the port closed.
+        foreach (var (command, code, prefix) in new[] { (0x42, "01", "Не удалось зарегистрировать фискальную строку: Ошибка 01"),
+            (0x47, "03", "Не удалось передать оплату: Ошибка 03"), (0x31, "08", "Ошибка при закрытии чека: Ошибка 08") })
+        {
+            using var stub = new DreamkasStub(0) { FfdVersion = 2 };
+            stub.FailNext(command, code);
+            var kkt = Driver(stub);
+            var rezult = Run(kkt.RegisterCheck, Sale(Line(1, 10M, 10M), Line(1, 20M, 20M)));
+
+            Assert.Equal(Unit.ExecuteStatus.Error, rezult.Status);
+            Assert.StartsWith(prefix, rezult.Error);
+            Assert.Equal(0, stub.ReceiptNumber);
+            Assert.Single(Sent(stub, 0x32));
+            Assert.False(kkt.IsPortOpen);
+        }
+    }
+
+    [Fact]
+    public void RegisterCheck_Ffd12_RefusedMarkingCodeStopsTheReceipt()
+    {
+        using var stub = new DreamkasStub(0);
+        var line = Line(1, 100M, 100M, 0);
+        line.Register.GoodCodeData = new DC.GoodCodeData { BarCode = "b", TryBarCode = CodeWithoutTails };
+        var kkt = Driver(stub);
+        var rezult = Run(kkt.RegisterCheck, Sale(line));
+
+        Assert.Equal(Unit.ExecuteStatus.Error, rezult.Status);
+        Assert.StartsWith("Код маркировки не прошел проверку в ФН", rezult.Error);
+        Assert.Empty(Sent(stub, 0x30));
+        Assert.False(kkt.IsPortOpen);
+    }
+
+    [Fact]
     public void RegisterCheck_CorrectionReceipt()
     {
         using var stub = new DreamkasStub(0);
@@ -391,6 +426,18 @@ public class DreamkasTests
         Assert.Equal(6, doc.Type);
         Assert.Equal(Ean(doc), rezult.QRCode);
         Assert.False(kkt.Kkm.FN_IsFiscal);
+    }
+
+    [Fact]
+    public void KkmRegOfd_OlderFormatOnANewerDevice()
+    {
+        using var stub = new DreamkasStub(0);
+        var change = new DC.RegKkmOfdType { Command = "ChangeOFD", SetFfdVersion = 2, RegNumber = stub.RegNumber, InnOrganization = stub.Inn };
+        var rezult = Run(Driver(stub).KkmRegOfd, new DC { RegKkmOfd = change });
+
+        Assert.Equal(Unit.ExecuteStatus.Ok, rezult.Status);
+        Assert.Equal("2", Sent(stub, 0x60).Single().Fields[19]);
+        Assert.Equal(2, stub.FfdVersion);
     }
 
     [Fact]
