@@ -193,6 +193,7 @@ namespace NordeTo
                     string Err = Error;
                     ProcessInitDevice(true, false);
                     Error = Err;
+                    if (IsConnect) PortClose();
                     return;
                 }
             }
@@ -204,6 +205,7 @@ namespace NordeTo
                     string Err = Error;
                     ProcessInitDevice(true, false);
                     Error = Err;
+                    if (IsConnect) PortClose();
                     return;
                 }
             }
@@ -409,8 +411,8 @@ namespace NordeTo
 
         /// <summary>
         /// Reads total and shift counters for sale, sale return, buy and buy return, eight requests
-        /// in all. The first failure returns without closing the port or setting Status, keeping
-        /// the counters already added.
+        /// in all. The first failure returns with Status Error, closing the port it opened and
+        /// keeping the counters already added.
         /// </summary>
         public override void GetCounters(DataCommand DataCommand, RezultСounters RezultCommand)
         {
@@ -448,7 +450,7 @@ namespace NordeTo
                         case "BuyReturn": prmStr.Add("4"); break;
                     }
                     Resp = RunCommand(0x78, prmStr.ToArray(), 10000, null);
-                    if (IsCommandBad(null, Resp, false, false, "Не удалось получить счетчик"))
+                    if (IsCommandBad(RezultCommand, Resp, IsConnect, false, "Не удалось получить счетчик"))
                         return;
                     Unit.RezultСounters.tСounter RetCounter = new Unit.RezultСounters.tСounter();
                     RetCounter.СountersType = ctype;

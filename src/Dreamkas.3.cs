@@ -243,9 +243,9 @@ namespace NordeTo
                     for (int i = 0; i < cnt; i++)
                     {
                         Text = RunCommand(120, new string[] { "16", i.ToString(), "" });
-                        // A failure inside the TLV loop throws instead of returning, so the port
-                        // opened by this call is not closed on that path.
-                        if (IsCommandBad(null, Text, false, false, "Ошибка запроса документа")) throw new System.ArgumentException(Error);
+                        // A failure inside the TLV loop throws instead of returning, closing first
+                        // the port opened by this call.
+                        if (IsCommandBad(null, Text, OpenPortFlag, false, "Ошибка запроса документа")) throw new System.ArgumentException(Error);
                         // Each TLV entry is a hex string: tag at offset 0, length at offset 4,
                         // value from offset 8.
                         int TegType = IntFromTLV(Text[3], 0, 2);

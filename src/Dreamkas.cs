@@ -391,7 +391,7 @@ namespace NordeTo
 
             RegisterCheck(datacommand, RezultCommand);
             if (IsOpen) PortClose();
-            RezultCommand.Status = ExecuteStatus.Ok;
+            if (Error == "") RezultCommand.Status = ExecuteStatus.Ok;
         }
 
         public override void OpenCashDrawer(DataCommand DataCommand, RezultCommandKKm RezultCommand)

@@ -574,9 +574,9 @@ namespace NordeTo {
 				if (IsCommandBad(RezultCommand,invite,op ,true,"Ошибка при закрытии чека:")) return; 
 			}
 			//--------------------------------------------------------------------------------	
-			if (Kkm.FfdVersion>=4) {
-				// Errors from this marking-code command are cleared, so it never fails an already
-				// closed receipt.
+			if ((Kkm.FfdVersion>=4)&&(!DataCommand.IsFiscalCheck)) {
+				// A fiscal receipt has sent this above. Errors from this marking-code command are
+				// cleared, so it never fails an already closed receipt.
 				invite=RunCommand(0x79,new string[] { "3" },10000);	// Подтвержднение выведенных из оборота КИЗ
 				Error="";
 			}
