@@ -100,12 +100,11 @@ namespace NordeTo
             if (DataCommand.RegKkmOfd.Command == "Open" || DataCommand.RegKkmOfd.Command == "ChangeFN" || DataCommand.RegKkmOfd.Command == "ChangeOrganization" || DataCommand.RegKkmOfd.Command == "ChangeKkm" || DataCommand.RegKkmOfd.Command == "ChangeOFD")
             {
                 string[] prm;
-                // The array size follows the requested SetFfdVersion, but which slots get filled
-                // follows Kkm.FfdSupportVersion; slots 8 to 17 need at least 18 entries and slots
-                // 18 to 19 need 20.
-                if (DataCommand.RegKkmOfd.SetFfdVersion == 1)
+                // The array size follows Kkm.FfdSupportVersion, as do the slots filled below:
+                // slots 8 to 17 need at least 18 entries and slots 18 to 19 need 20.
+                if (Kkm.FfdSupportVersion == 1)
                     prm = new string[8];
-                else if (DataCommand.RegKkmOfd.SetFfdVersion <= 3)
+                else if (Kkm.FfdSupportVersion <= 3)
                     prm = new string[18];
                 else
                     prm = new string[20];
@@ -194,6 +193,7 @@ namespace NordeTo
                     string Err = Error;
                     ProcessInitDevice(true, false);
                     Error = Err;
+                    if (IsConnect) PortClose();
                     return;
                 }
             }
@@ -205,6 +205,7 @@ namespace NordeTo
                     string Err = Error;
                     ProcessInitDevice(true, false);
                     Error = Err;
+                    if (IsConnect) PortClose();
                     return;
                 }
             }
@@ -410,8 +411,8 @@ namespace NordeTo
 
         /// <summary>
         /// Reads total and shift counters for sale, sale return, buy and buy return, eight requests
-        /// in all. The first failure returns without closing the port or setting Status, keeping
-        /// the counters already added.
+        /// in all. The first failure returns with Status Error, closing the port it opened and
+        /// keeping the counters already added.
         /// </summary>
         public override void GetCounters(DataCommand DataCommand, RezultСounters RezultCommand)
         {
@@ -449,7 +450,7 @@ namespace NordeTo
                         case "BuyReturn": prmStr.Add("4"); break;
                     }
                     Resp = RunCommand(0x78, prmStr.ToArray(), 10000, null);
-                    if (IsCommandBad(null, Resp, false, false, "Не удалось получить счетчик"))
+                    if (IsCommandBad(RezultCommand, Resp, IsConnect, false, "Не удалось получить счетчик"))
                         return;
                     Unit.RezultСounters.tСounter RetCounter = new Unit.RezultСounters.tСounter();
                     RetCounter.СountersType = ctype;
