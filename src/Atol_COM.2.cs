@@ -181,16 +181,16 @@ namespace NordeTo
                 return result;
             }
             Error = "";
-            string s = IntFromStream(buffer, 1, 1).ToString();
+            string s = buffer[1].ToString("X2");
             if (s.Length == 1)
             {
                 s = "0" + s;
             }
             result[0] = s[1];
-            // The mode byte is rendered as decimal text and its two digits are swapped. For
-            // example, 23 becomes "23", which gives {'3','2'} and is read as mode 3, submode 2. A
-            // value of 5 is padded to "05" and gives {'5','0'}.
-            result[1] = int.Parse(s[0].ToString()).ToString("X1")[0];
+            // The mode byte is rendered as two hex digits and they are swapped: the low nibble is
+            // the mode, the high one the submode. For example, 0x23 becomes "23", which gives
+            // {'3','2'} and is read as mode 3, submode 2; 0xA7 gives {'7','A'}.
+            result[1] = s[0];
             return result;
         }
 
@@ -347,7 +347,7 @@ namespace NordeTo
                     if (isStatus && !isPaperMode)
                     {
                         buffer = RunCommand(0x59, new MemoryStream(), true, 0, 5001);
-                        if (buffer[1] == 0x67)
+                        if ((buffer.Length >= 2) && (buffer[1] == 0x67))
                         {
                             Error = "103: Нет бумаги";
                             break;
@@ -500,9 +500,9 @@ namespace NordeTo
                 IntToStream(binWrite, Global.IntParse(OperatorPasswor), 4, false);
                 Error = "";
                 buffer = RunCommand(0x56, writeStream, true, 0, 5001);
-                // An empty reply or a zero result code ends the retry loop. Any other code is
-                // retried while II lasts.
-                if ((buffer.Length == 0) || (buffer[1] == 0))
+                // An empty reply (Error says why), a zero result code or 0x88 ends the retry loop.
+                // Any other code is retried while II lasts.
+                if ((buffer.Length == 0) || (buffer[1] == 0) || (buffer[1] == 0x88))
                     break;
                 else
                 if (II > 0)
@@ -518,7 +518,7 @@ namespace NordeTo
             }
             // For a 0x88 answer, the shift is closed through PaymentCashAndCloseShift and entry is
             // sent again. After a 5 s wait, the whole procedure restarts recursively.
-            if (buffer[1] == 0x88)
+            if ((buffer.Length > 0) && (buffer[1] == 0x88))
             {
                 PaymentCashAndCloseShift(new DataCommand(), new RezultCommandKKm());
                 MemoryStream writeStream = new MemoryStream();
@@ -535,11 +535,11 @@ namespace NordeTo
                 System.Threading.Thread.Sleep(5000);
                 return EnterMode(pMode);
             }
-            if (buffer[1] != 0)
+            if ((buffer.Length == 0) || (buffer[1] != 0))
             {                
                 if (isOpen)
                     PortClose();
-                CreateTextError(buffer[1],"Не выполнен вход в режим "+pMode);
+                if (buffer.Length > 0) CreateTextError(buffer[1],"Не выполнен вход в режим "+pMode);
                 return false;
             }
 

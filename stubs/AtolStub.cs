@@ -44,6 +44,9 @@ namespace NordeTo.Stubs
         public bool OnlyV2;              // ignores v3 frames, as an old device does
         public readonly List<Command> Received = new List<Command>();
         public void FailNext(byte Code, byte ErrorCode) { lock (Fails) Fails[Code] = ErrorCode; }
+        // A test's own answer to a command (code, parameters): a refusal or a short reply; empty
+        // for no answer at all, as a silent device gives; null for the usual answer.
+        public Func<byte, byte[], byte[]> Reply;
 
         // Device state
         public int Mode, SubMode;
@@ -184,6 +187,7 @@ namespace NordeTo.Stubs
             if (Data.Length >= 4 && Data[0] == 0xC1)
             {
                 byte[] Result = Execute(Data.Skip(3).ToArray());
+                if (Result == null) return;
                 TaskResults[Data[2]] = Result;
                 Answer = (Data[1] & 1) != 0 ? new byte[] { 0xA3, Data[2] }.Concat(Result).ToArray() : new byte[] { 0xA1, Data[2] };
             }
@@ -275,6 +279,7 @@ namespace NordeTo.Stubs
             if (Data == null) return;
             while (S.ReadByte() is int b && b >= 0 && b != EOT) { }
             byte[] Answer = Execute(Data);
+            if (Answer == null) return;
 
             S.WriteByte(ENQ);
             if (S.ReadByte() != ACK) return;
@@ -330,6 +335,8 @@ namespace NordeTo.Stubs
                     Fails.Remove(Code);
                     return Err(Fail);
                 }
+            byte[] Own = Reply?.Invoke(Code, P);
+            if (Own != null) return Own.Length > 0 ? Own : null;
             try { return Run(Code, P); }
             catch (IndexOutOfRangeException) { return Err(ErrLength); }
             catch (ArgumentOutOfRangeException) { return Err(ErrLength); }

@@ -233,6 +233,44 @@ public class AtolTests
         Assert.Empty(Sent(stub, 0x92));
     }
 
+    private static Unit.DataCommand Sale() =>
+        new Unit.DataCommand { IsFiscalCheck = true, TaxVariant = "0", CheckStrings = new[] { Item("Сок", 1, 10m, 10m) }, Cash = 10m };
+
+    [Fact]
+    public void RegisterCheck_ModeWithHexSubmodeBlocksTheReceipt()
+    {
+        using var stub = new AtolStub(0) { Mode = 7, SubMode = 0xA }; // 0xA7: not initialised
+        var rezult = Run(Driver(stub), Sale());
+
+        Assert.Equal(Unit.ExecuteStatus.Error, rezult.Status);
+        Assert.Equal("ККТ не инициализирована. Выполнения команд не возможно", rezult.Error);
+        Assert.Empty(Sent(stub, 0x92));
+    }
+
+    [Fact]
+    public void RegisterCheck_ShiftOver24Hours_IsClosedThenTheSaleGoes()
+    {
+        using var stub = new AtolStub(0) { ShiftOpen = true, ShiftNumber = 1, ShiftEnd = DateTime.Now.AddHours(-1), CashBalance = 5000 };
+        var rezult = Run(Driver(stub), Sale());
+
+        Assert.Equal(Unit.ExecuteStatus.Ok, rezult.Status);
+        Assert.Equal(new byte[] { 5, 2, 3 }, stub.Documents.Select(d => d.Type)); // shift closed, opened, receipt
+        Assert.Equal(1000, stub.CashBalance); // 50.00 paid out before the close
+        Assert.Equal(2, rezult.SessionNumber);
+    }
+
+    [Fact]
+    public void RegisterCheck_ModeCommandsUnanswered_ReportsNoAnswer()
+    {
+        // In mode 1 the paper check (59h) comes first, then the mode entry (56h); neither answers.
+        using var stub = new AtolStub(0) { Mode = 1, Reply = (c, p) => c == 0x59 || c == 0x56 ? new byte[0] : null };
+        var rezult = Run(Driver(stub), Sale());
+
+        Assert.Equal(Unit.ExecuteStatus.Error, rezult.Status);
+        Assert.Contains("не отвечает", rezult.Error);
+        Assert.Empty(Sent(stub, 0x92));
+    }
+
     [Fact]
     public void GetDataKKT_DeviceDataReachTheResult()
     {
