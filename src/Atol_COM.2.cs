@@ -23,6 +23,7 @@ namespace NordeTo
             ReadStatusOFD(true, false, false);
    
             byte[] buffer = GetValueInRegistr(18, 0, 0, typeof(byte[]), 0, 0);
+            if (IsCommandBad(RezultCommand, null, isOpen, false, "", false)) return;
             // Byte 2 of register 18 gives 1 when it is zero and 2 otherwise. Line 41 may then
             // raise the value to 3.
             SessionOpen = buffer[2] == 0 ? 1 : 2;

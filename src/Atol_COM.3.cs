@@ -36,13 +36,13 @@ namespace NordeTo
                     
                 // The operator server settings table is only readable in mode 4. The device is
                 // returned to mode 0 right after.
-                if (!EnterMode(4)) return;
+                if (!EnterMode(4)) { if (f) PortClose(); return; }
                 Kkm.UrlOfd = GetValueInTable(19, 1, 6, typeof(string), 0, false, true).Trim();
                 Kkm.UrlServerOfd = GetValueInTable(19, 1, 1, typeof(string), 0, false, true).Trim();
                 byte[] value = GetValueInTable(19, 1, 2, typeof(byte[]), 2, false, true) as byte[];
                 // The port is a big-endian 16-bit number in bytes 2 and 3 of the reply. For
-                // example, bytes 0x1F and 0x90 give (31 << 8) + 144 = 8080.
-                Kkm.PortServerOfd = ((value[2] << 8) + value[3]).ToString();
+                // example, bytes 0x1F and 0x90 give (31 << 8) + 144 = 8080. A failed read gives "".
+                Kkm.PortServerOfd = value?.Length >= 4 ? ((value[2] << 8) + value[3]).ToString() : "";
                 EnterMode(0);
                 if (SettDr.TypeDevice.UnitDevice == TypeDevice.enUnitDevice.KktUmka)
                 {
@@ -139,7 +139,7 @@ namespace NordeTo
                     // Errors from the probing loop are cleared, since a short reply there is an
                     // expected way to end the loop.
                     Error = "";
-                    if (buf.Length >= 40)
+                    if (buf.Length > 40)
                     {
                         Kkm.TaxVariant = "";
                         // Byte 39 is a bit mask of taxation variants. Each set bit among 0..5 adds
@@ -155,8 +155,7 @@ namespace NordeTo
                         }
                         Kkm.RegNumber = StringFromStream(buf, 18, 20, true).Trim();
                         // Byte 40 packs the mode flags, one per bit. This is why the record must
-                        // be longer than 40 bytes. A record of exactly 40 bytes passes the check
-                        // above but has no byte 40 to read.
+                        // be longer than 40 bytes.
                         Kkm.EncryptionMode = (buf[40] & 0x01) > 0;
                         Kkm.OfflineMode = (buf[40] & 0x02) > 0;
                         Kkm.AutomaticMode = (buf[40] & 0x04) > 0;
@@ -285,6 +284,7 @@ namespace NordeTo
                     Kkm.FN_Status = 0;
                     // Without a storage status, the operator errors, firmware and registration
                     // details are not read at all.
+                    if (f) PortClose();
                     return;
                 }
                 #endregion

@@ -741,8 +741,8 @@ namespace NordeTo
                         streamIn6.Write((byte)1); // Признак способа расчета 
                         streamIn6.Write((byte)(RegisterSumm < 0 ? 1 : 0)); // Знак дополнительного действия 
                         // This value may be negative, in which case the sign goes in the byte
-                        // before and the amount itself is cast as it stands.
-                        IntToStream(streamIn6, (int)(RegisterSumm * 100), 6, false); // Сумма дополнительного действия 
+                        // before and the amount is sent as a positive number.
+                        IntToStream(streamIn6, (int)(Math.Abs(RegisterSumm) * 100), 6, false); // Сумма дополнительного действия 
 
                         if (Nalogs.ContainsKey((int)CheckStrings.Register.Tax))
                             streamIn6.Write(Nalogs[(int)CheckStrings.Register.Tax]); // Налог

@@ -301,6 +301,31 @@ public class AtolTests
         Assert.Contains("4 ofd: Неверный номер ФН", info.OFD_Error);
     }
 
+    [Fact]
+    public void GetDataKKT_ShortRegistrationRecordAndNoPortTable_RestIsRead()
+    {
+        using var stub = new AtolStub(0) { Reply = (c, p) => c == 0xA4 && p[0] == 0x43 ? new byte[] { 0x55 }.Concat(new byte[39]).ToArray() : null };
+        stub.Tables.Remove((19, 1, 2));
+        var rezult = new Unit.RezultCommandKKm();
+        Driver(stub).GetDataKKT(new Unit.DataCommand(), rezult);
+
+        Assert.Equal(Unit.ExecuteStatus.Ok, rezult.Status);
+        Assert.Equal("", rezult.Info.PortServerOfd);
+        Assert.True(rezult.Info.FN_IsFiscal);
+        Assert.Equal("58", rezult.Info.Firmware_Version);
+    }
+
+    [Fact]
+    public void GetDataKKT_ShiftRegisterUnread_ReportsTheError()
+    {
+        using var stub = new AtolStub(0) { Reply = (c, p) => c == 0x91 && p[0] == 18 ? new byte[] { 0x55, 0x7A, 0 } : null };
+        var rezult = new Unit.RezultCommandKKm();
+        Driver(stub).GetDataKKT(new Unit.DataCommand(), rezult);
+
+        Assert.Equal(Unit.ExecuteStatus.Error, rezult.Status);
+        Assert.Equal("Не удалось прочитать регистр 18: 122: Данная модель ККТ не может выполнить команду", rezult.Error);
+    }
+
     [Theory]
     [InlineData(false, 0, 1)]
     [InlineData(true, 5, 2)]
