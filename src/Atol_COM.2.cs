@@ -416,6 +416,8 @@ namespace NordeTo
                         if (error_soob != "")
                         {
                             Error = error_soob;
+                            if (isOpen)
+                                PortClose();
                             return false;
                         }
                         else
@@ -435,6 +437,8 @@ namespace NordeTo
                         if ((b != null) && (b.Length >= 2) && (b[1] == 0x67))
                         {
                             Error = "103: Нет бумаги";
+                            if (isOpen)
+                                PortClose();
                             return false;
                         }
                         Error = "";
@@ -453,10 +457,12 @@ namespace NordeTo
                         }
                         if (buffer[1] != 0)
                         {
-                            RunCommand(0x59, new MemoryStream(), true, 0, 5001);
-                            if (buffer[1] == 0x67)
+                            b = RunCommand(0x59, new MemoryStream(), true, 0, 5001);
+                            if ((b.Length >= 2) && (b[1] == 0x67))
                             {
                                 Error = "103: Нет бумаги";
+                                if (isOpen)
+                                    PortClose();
                                 return false;
                             }
                             Error = "";
@@ -908,7 +914,7 @@ namespace NordeTo
                     break;
             }
 
-            Image<Rgba32> img = BarCode.ImageFromBase64(PrintImage.Image);
+            using Image<Rgba32> img = BarCode.ImageFromBase64(PrintImage.Image);
             // Any pixels past a multiple of 8 are dropped. For example, an image 250 pixels wide
             // sends 31 bytes per row and loses the last 2 pixels.
             int nBytesInRow = img.Width / 8; // кол-во байт в 1 строке кода

@@ -26,13 +26,12 @@ namespace NordeTo
                 }
                 else
                 {
-                    // Shorter replies keep CheckNumber at 0 but still count as success, so no
-                    // fallback occurs.
+                    // Shorter replies do not count as success, so register 19 is read instead.
                     if (FptrTag.Length >= 8)
                     {
                         CheckNumber = IntFromStream(FptrTag, 2, 5); ;
                     }
-                    OkPrivate = true;
+                    OkPrivate = FptrTag.Length >= 8;
                 }
             }
             if (!NewModel | !OkPrivate)

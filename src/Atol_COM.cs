@@ -78,9 +78,8 @@ namespace NordeTo
                     if (!EnterMode(4))
                     {
                         if (IsOpen) PortClose();
-                        // This exception is built but never thrown, so a failure here falls
-                        // through to the table read.
-                        new Exception(Error);
+                        IsCommandBad(RezultCommand, null, false, false, "Ошибка установки СНО по умолчанию: ");
+                        return;
                     }
 
                     // The stored default is a bit mask with one bit per tax system.
@@ -163,8 +162,9 @@ namespace NordeTo
                     if (!NewModel)
                     {
                         Error = "Команда не поддерживается оборудованием";
-                        // On older models these early exits return without closing the port and
-                        // without setting a status on RezultCommand.
+                        // On older models these early exits close the port and report the error on
+                        // RezultCommand.
+                        IsCommandBad(RezultCommand, null, IsOpen, false);
                         return;
                     }
 
@@ -176,6 +176,7 @@ namespace NordeTo
                     if (!NewModel)
                     {
                         Error = "Команда не поддерживается оборудованием";
+                        IsCommandBad(RezultCommand, null, IsOpen, false);
                         return;
                     }
 
@@ -191,6 +192,7 @@ namespace NordeTo
                     if (!NewModel)
                     {
                         Error = "Команда не поддерживается оборудованием";
+                        IsCommandBad(RezultCommand, null, IsOpen, false);
                         return;
                     }
 
@@ -202,6 +204,7 @@ namespace NordeTo
                     if (!NewModel)
                     {
                         Error = "Команда не поддерживается оборудованием";
+                        IsCommandBad(RezultCommand, null, IsOpen, false);
                         return;
                     }
 
@@ -720,7 +723,7 @@ namespace NordeTo
                         if (CorectionCheck)
                         {
                             Error = "Недопустимо в чеке коррекции фискальные строки!";
-                            RezultCommand.Status = Unit.ExecuteStatus.Error;
+                            IsCommandBad(RezultCommand, null, IsOpen, true);
                             return;
                         }
 
@@ -779,7 +782,7 @@ namespace NordeTo
                         if (CorectionCheck)
                         {
                             Error = "Недопустимо в чеке коррекции фискальные строки!";
-                            RezultCommand.Status = Unit.ExecuteStatus.Error;
+                            IsCommandBad(RezultCommand, null, IsOpen, true);
                             return;
                         }
 
@@ -859,11 +862,15 @@ namespace NordeTo
                     }
                 }
 
-                // A barcode that fails to print ends the method without a status and without
-                // closing the port.
+                // A barcode that fails to print cancels an open receipt, closes the port and ends
+                // the method with an error status.
                 if (DataCommand.NotPrint == false && CheckStrings != null && CheckStrings.BarCode != null && CheckStrings.BarCode.BarcodeType != "")
                     if (!PrintBarCode(CheckStrings.BarCode))
+                    {
+                        if (Error == "") Error = "Не удалось напечатать штрих-код";
+                        IsCommandBad(RezultCommand, null, IsOpen, true);
                         return;
+                    }
             }
 
             // Custom tags not marked PrintInHeader are sent after all lines.
