@@ -23,6 +23,7 @@ namespace NordeTo
             ReadStatusOFD(true, false, false);
    
             byte[] buffer = GetValueInRegistr(18, 0, 0, typeof(byte[]), 0, 0);
+            if (IsCommandBad(RezultCommand, null, isOpen, false, "", false)) return;
             // Byte 2 of register 18 gives 1 when it is zero and 2 otherwise. Line 41 may then
             // raise the value to 3.
             SessionOpen = buffer[2] == 0 ? 1 : 2;
@@ -181,16 +182,16 @@ namespace NordeTo
                 return result;
             }
             Error = "";
-            string s = IntFromStream(buffer, 1, 1).ToString();
+            string s = buffer[1].ToString("X2");
             if (s.Length == 1)
             {
                 s = "0" + s;
             }
             result[0] = s[1];
-            // The mode byte is rendered as decimal text and its two digits are swapped. For
-            // example, 23 becomes "23", which gives {'3','2'} and is read as mode 3, submode 2. A
-            // value of 5 is padded to "05" and gives {'5','0'}.
-            result[1] = int.Parse(s[0].ToString()).ToString("X1")[0];
+            // The mode byte is rendered as two hex digits and they are swapped: the low nibble is
+            // the mode, the high one the submode. For example, 0x23 becomes "23", which gives
+            // {'3','2'} and is read as mode 3, submode 2; 0xA7 gives {'7','A'}.
+            result[1] = s[0];
             return result;
         }
 
@@ -347,7 +348,7 @@ namespace NordeTo
                     if (isStatus && !isPaperMode)
                     {
                         buffer = RunCommand(0x59, new MemoryStream(), true, 0, 5001);
-                        if (buffer[1] == 0x67)
+                        if ((buffer.Length >= 2) && (buffer[1] == 0x67))
                         {
                             Error = "103: Нет бумаги";
                             break;
@@ -415,6 +416,8 @@ namespace NordeTo
                         if (error_soob != "")
                         {
                             Error = error_soob;
+                            if (isOpen)
+                                PortClose();
                             return false;
                         }
                         else
@@ -434,6 +437,8 @@ namespace NordeTo
                         if ((b != null) && (b.Length >= 2) && (b[1] == 0x67))
                         {
                             Error = "103: Нет бумаги";
+                            if (isOpen)
+                                PortClose();
                             return false;
                         }
                         Error = "";
@@ -452,10 +457,12 @@ namespace NordeTo
                         }
                         if (buffer[1] != 0)
                         {
-                            RunCommand(0x59, new MemoryStream(), true, 0, 5001);
-                            if (buffer[1] == 0x67)
+                            b = RunCommand(0x59, new MemoryStream(), true, 0, 5001);
+                            if ((b.Length >= 2) && (b[1] == 0x67))
                             {
                                 Error = "103: Нет бумаги";
+                                if (isOpen)
+                                    PortClose();
                                 return false;
                             }
                             Error = "";
@@ -500,9 +507,9 @@ namespace NordeTo
                 IntToStream(binWrite, Global.IntParse(OperatorPasswor), 4, false);
                 Error = "";
                 buffer = RunCommand(0x56, writeStream, true, 0, 5001);
-                // An empty reply or a zero result code ends the retry loop. Any other code is
-                // retried while II lasts.
-                if ((buffer.Length == 0) || (buffer[1] == 0))
+                // An empty reply (Error says why), a zero result code or 0x88 ends the retry loop.
+                // Any other code is retried while II lasts.
+                if ((buffer.Length == 0) || (buffer[1] == 0) || (buffer[1] == 0x88))
                     break;
                 else
                 if (II > 0)
@@ -518,7 +525,7 @@ namespace NordeTo
             }
             // For a 0x88 answer, the shift is closed through PaymentCashAndCloseShift and entry is
             // sent again. After a 5 s wait, the whole procedure restarts recursively.
-            if (buffer[1] == 0x88)
+            if ((buffer.Length > 0) && (buffer[1] == 0x88))
             {
                 PaymentCashAndCloseShift(new DataCommand(), new RezultCommandKKm());
                 MemoryStream writeStream = new MemoryStream();
@@ -535,11 +542,11 @@ namespace NordeTo
                 System.Threading.Thread.Sleep(5000);
                 return EnterMode(pMode);
             }
-            if (buffer[1] != 0)
+            if ((buffer.Length == 0) || (buffer[1] != 0))
             {                
                 if (isOpen)
                     PortClose();
-                CreateTextError(buffer[1],"Не выполнен вход в режим "+pMode);
+                if (buffer.Length > 0) CreateTextError(buffer[1],"Не выполнен вход в режим "+pMode);
                 return false;
             }
 
@@ -907,7 +914,7 @@ namespace NordeTo
                     break;
             }
 
-            Image<Rgba32> img = BarCode.ImageFromBase64(PrintImage.Image);
+            using Image<Rgba32> img = BarCode.ImageFromBase64(PrintImage.Image);
             // Any pixels past a multiple of 8 are dropped. For example, an image 250 pixels wide
             // sends 31 bytes per row and loses the last 2 pixels.
             int nBytesInRow = img.Width / 8; // кол-во байт в 1 строке кода
