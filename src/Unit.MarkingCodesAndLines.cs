@@ -86,7 +86,7 @@ namespace NordeTo
 
         /// <summary>
         /// Splits a line whose Amount is not Quantity × Price into one or two registrations whose
-        /// quantity × price add up to Amount, as the FFD 1 branch of DreamkasAll.cs does: the
+        /// quantity × price add up to Amount, as the FFD 1 branch of Dreamkas.RegisterCheck.cs does: the
         /// price rounded down to the cent for all but one unit, the rest on the last unit. The
         /// last registration's StSkidka names the discount or markup, "" if none.
         /// </summary>
