@@ -24,8 +24,8 @@ namespace NordeTo
    
             byte[] buffer = GetValueInRegistr(18, 0, 0, typeof(byte[]), 0, 0);
             if (IsCommandBad(RezultCommand, null, isOpen, false, "", false)) return;
-            // Byte 2 of register 18 gives 1 when it is zero and 2 otherwise. Line 41 may then
-            // raise the value to 3.
+            // Byte 2 of register 18 gives 1 when it is zero and 2 otherwise. The check below
+            // may then raise the value to 3.
             SessionOpen = buffer[2] == 0 ? 1 : 2;
             DateTime data = new DateTime();
             try
@@ -38,7 +38,7 @@ namespace NordeTo
             {
             }
             // An open shift whose date from register 18 is already in the past gets state 3.
-            // Because of the fallback on line 36, a date that cannot be parsed also ends up here.
+            // Because of the empty catch above, a date that cannot be parsed also ends up here.
             if ((SessionOpen != 1) && (data < DateTime.Now))
             {
                 SessionOpen = 3;
@@ -77,7 +77,7 @@ namespace NordeTo
                 // A cleared bit 3 in byte 9 of the 0x3f reply means the paper is out.
                 Kkm.PaperOver = (buff[9] & 8) == 0 ;
                 // Here the date fields run year, month, day, which is the reverse of the day,
-                // month, year order used for register 18 on line 36.
+                // month, year order used for register 18 above.
                 Kkm.DateTimeKKT = new DateTime((int)IntFromStream(buff, 3, 1) + 0x7d0, (int)IntFromStream(buff, 4, 1), (int)IntFromStream(buff, 5, 1), (int)IntFromStream(buff, 6, 1), (int)IntFromStream(buff, 7, 1), 0);
             }
 

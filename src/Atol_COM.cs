@@ -831,7 +831,7 @@ namespace NordeTo
 
                         RegisterSumm = Math.Round(RegisterSumm, 2, MidpointRounding.AwayFromZero);
 
-                        // The adjustment from line 705 is sent only when the price is not zero and
+                        // The adjustment worked out above is sent only when the price is not zero and
                         // the amount differs, for example 99.99 against 100.00.
                         if (CheckStrings.Register.Price != 0 && RegisterSumm != 0)
                         {

@@ -8,9 +8,9 @@ using SixLabors.ImageSharp.Processing;
 
 namespace NordeTo
 {
-    // The exchange with the register and the device data the other Dreamkas files read. Where the
-    // first commit fixes no command code or field, this file's choice is said beside it (the
-    // stand-in in stubs/DreamkasStub.cs keeps the same).
+    // The exchange with the register and the device data the other Dreamkas files read. Where a
+    // command code or field is this file's own choice, that is said beside it (the stand-in in
+    // stubs/DreamkasStub.cs keeps the same).
     public partial class Dreamkas : UnitPort
     {
         public Encoding e886;
@@ -196,7 +196,7 @@ namespace NordeTo
 
         /// <summary>
         /// Cancels a document left open: 00h [5] is the type of the open document (0 = none), and
-        /// 32h cancels it (codes chosen here; the first commit fixes none).
+        /// 32h cancels it (codes chosen here).
         /// </summary>
         public void ClearOldCheck()
         {

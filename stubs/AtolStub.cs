@@ -1,6 +1,6 @@
 // A stand-in for an Atol fiscal register, which is not here. It listens on 127.0.0.1, speaks
 // the two lower levels of the Atol protocol (v3 frames FE…, v2 ENQ/STX/ETX; told apart by the
-// first byte) as ../shared/DESIGN.md "Atol wire contract" fixes them, and answers each command
+// first byte) as the Atol_COM driver keeps them, and answers each command
 // the Atol_COM driver sends from the state it keeps: mode, shift, open receipt, numbers, cash,
 // documents, fiscal storage (FN) and registration data, settings tables. Nothing is printed.
 using System;

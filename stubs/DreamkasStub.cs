@@ -1,9 +1,9 @@
 // Stand-in for a Dreamkas fiscal register, a device that is not here. It serves the Dreamkas wire
-// contract of ../shared/DESIGN.md on 127.0.0.1 and keeps the state its answers need: shift, open
+// contract that the Dreamkas driver keeps on 127.0.0.1 and keeps the state its answers need: shift, open
 // document, receipt/shift/document numbers, cash, settings tables, FN and registration data, the
 // fiscal documents' TLVs, counters and marking-code checks. Nothing is answered from a script:
 // every number, sum and document field comes from the commands received.
-// Layout chosen here where the first commit fixes none: table 1 index f = characters per line in
+// Layout chosen here and in the driver: table 1 index f = characters per line in
 // font f, table 2 index 0 = printable width in dots; 4Bh prints a raster (bytes per row, rows,
 // hex); 41h prints a barcode (type, text); 32h cancels the open document; 00h [5] = type of the
 // open document (0 = none).
