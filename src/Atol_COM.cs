@@ -31,7 +31,7 @@ namespace NordeTo
             CurImage = 0;
             // Records whether the port was opened here; every early exit passes this on so that a
             // port held by the caller stays open.
-            bool IsOpen = (PortOpen());
+            bool IsOpen = PortOpen();
             if (IsCommandBad(RezultCommand, null, IsOpen, false))
                 return;
 
@@ -72,7 +72,7 @@ namespace NordeTo
                 {
                     // Kkm.TaxVariant is a comma-separated list of allowed tax system indexes, for
                     // example "0,2".
-                    string[] buf = Kkm.TaxVariant.Split(',');
+                    string[] TaxVariants = Kkm.TaxVariant.Split(',');
 
                     // Reading a device table requires mode 4.
                     if (!EnterMode(4))
@@ -83,7 +83,7 @@ namespace NordeTo
                     }
 
                     // The stored default is a bit mask with one bit per tax system.
-                    byte bbb = GetValueInTable(2, 1, 110, typeof(byte));
+                    byte DefaultTaxVariant = GetValueInTable(2, 1, 110, typeof(byte));
 
                     if (IsCommandBad(RezultCommand, null, IsOpen, false, "Ошибка установки СНО по умолчанию: "))
                         return;
@@ -96,19 +96,19 @@ namespace NordeTo
                     // membership test below.
                     for (int i = 0; i <= 5; i++)
                     {
-                        if ((byte)(1 << i) == bbb)
+                        if ((byte)(1 << i) == DefaultTaxVariant)
                         {
-                            bbb = (byte)i;
+                            DefaultTaxVariant = (byte)i;
                             break;
                         }
                     }
 
                     // Uses the device default when it is on the allowed list, and otherwise falls
                     // back to the first allowed entry.
-                    if (buf.Contains(bbb.ToString()))
-                        DataCommand.TaxVariant = bbb.ToString();
+                    if (TaxVariants.Contains(DefaultTaxVariant.ToString()))
+                        DataCommand.TaxVariant = DefaultTaxVariant.ToString();
                     else
-                        DataCommand.TaxVariant = buf[0];
+                        DataCommand.TaxVariant = TaxVariants[0];
 
                 }
             }
@@ -136,18 +136,17 @@ namespace NordeTo
 
             bool CorectionCheck = false;
 
-            MemoryStream mStream6; BinaryWriter streamIn6; byte[] retBuf;
+            MemoryStream mStream; BinaryWriter streamIn; byte[] retBuf;
             if (DataCommand.IsFiscalCheck)
             {
                 // Builds the open-receipt command, which holds a flags byte followed by the
                 // operation type.
-                mStream6 = new MemoryStream();
-                streamIn6 = new BinaryWriter(mStream6);
+                mStream = new MemoryStream();
+                streamIn = new BinaryWriter(mStream);
 
                 // Flag value 4 opens the receipt without printing. NotPrint must have a value
                 // here, because .Value throws on null.
-                byte b6 = (byte)(DataCommand.NotPrint.Value ? 4 : 0); // Печатать документ
-                streamIn6.Write(b6);
+                streamIn.Write((byte)(DataCommand.NotPrint.Value ? 4 : 0)); // Печатать документ
 
                 byte bTypeCheck = 0;
 
@@ -218,9 +217,9 @@ namespace NordeTo
                     return;
                 }
 
-                streamIn6.Write(bTypeCheck); // Тип / Операция 
+                streamIn.Write(bTypeCheck); // Тип / Операция 
                 // The open command may wait up to 60 s for the device.
-                retBuf = RunCommand(146, mStream6, true, 0, 60000); // Открыть чек
+                retBuf = RunCommand(146, mStream, true, 0, 60000); // Открыть чек
                 if (IsCommandBad(RezultCommand, retBuf, IsOpen, false, "Не удалось открыть регистрацию чека"))
                     return;
 
@@ -463,29 +462,29 @@ namespace NordeTo
                         else
                             Str1 = "";
 
-                        mStream6 = new MemoryStream();
-                        streamIn6 = new BinaryWriter(mStream6);
+                        mStream = new MemoryStream();
+                        streamIn = new BinaryWriter(mStream);
 
                         Str = StrToPrnStr(Str);
 
                         // Always 1 here, because this block runs only when NotPrint is false.
                         int IntNoPrint = (DataCommand.NotPrint.Value ? 0 : 1);
 
-                        streamIn6.Write((byte)0); // Тип операции  
-                        streamIn6.Write((byte)IntNoPrint); // Печатать  
-                        streamIn6.Write((byte)CheckStrings.PrintText.Font); // Шрифт 
-                        streamIn6.Write((byte)0); // Одинарная ширина 
-                        streamIn6.Write((byte)0); // Одинарная высота 
-                        streamIn6.Write((byte)CheckStrings.PrintText.Intensity); // Интенсивность 
-                        streamIn6.Write((byte)IntNoPrint); // Подчеркивание 
-                        streamIn6.Write((byte)IntNoPrint); // Выделение 
-                        streamIn6.Write((byte)0); // Курсивом 
-                        streamIn6.Write((byte)0); // Зачеркивание 
-                        streamIn6.Write((byte)0); // Поворот символов на 180°
+                        streamIn.Write((byte)0); // Тип операции  
+                        streamIn.Write((byte)IntNoPrint); // Печатать  
+                        streamIn.Write((byte)CheckStrings.PrintText.Font); // Шрифт 
+                        streamIn.Write((byte)0); // Одинарная ширина 
+                        streamIn.Write((byte)0); // Одинарная высота 
+                        streamIn.Write((byte)CheckStrings.PrintText.Intensity); // Интенсивность 
+                        streamIn.Write((byte)IntNoPrint); // Подчеркивание 
+                        streamIn.Write((byte)IntNoPrint); // Выделение 
+                        streamIn.Write((byte)0); // Курсивом 
+                        streamIn.Write((byte)0); // Зачеркивание 
+                        streamIn.Write((byte)0); // Поворот символов на 180°
 
-                        StringToStream(streamIn6, Str);
+                        StringToStream(streamIn, Str);
 
-                        retBuf = RunCommand(135, mStream6); // Напечатать не фискальную строку
+                        retBuf = RunCommand(135, mStream); // Напечатать не фискальную строку
                         // Device error 20 at a width above 48 means the line is too wide. The
                         // width drops to 48 and the whole text is sent again, so slices already
                         // printed are printed a second time.
@@ -519,14 +518,14 @@ namespace NordeTo
                         decimal RegisterSumm = Math.Round(CheckStrings.Register.Quantity * CheckStrings.Register.Price, 2, MidpointRounding.AwayFromZero) - CheckStrings.Register.Amount;
                         RegisterSumm = Math.Round(RegisterSumm, 2, MidpointRounding.AwayFromZero);
 
-                        mStream6 = new MemoryStream();
-                        streamIn6 = new BinaryWriter(mStream6);
-                        streamIn6.Write((byte)0); // Шифр карты кода маркировки SС 
-                        streamIn6.Write((byte)1); // Режим 
-                        streamIn6.Write((byte)0); // Тип операции  
+                        mStream = new MemoryStream();
+                        streamIn = new BinaryWriter(mStream);
+                        streamIn.Write((byte)0); // Шифр карты кода маркировки SС 
+                        streamIn.Write((byte)1); // Режим 
+                        streamIn.Write((byte)0); // Тип операции  
                         // Starts an item. The item tags below must be sent after this and before
                         // command 235 registers the item.
-                        retBuf = RunCommand(234, mStream6, false, 0, 5001); // Начать фискальную строку
+                        retBuf = RunCommand(234, mStream, false, 0, 5001); // Начать фискальную строку
                         if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось начать регистрацию фискальной строки"))
                             return;
 
@@ -644,24 +643,24 @@ namespace NordeTo
                             }
                         }
 
-                        mStream6 = new MemoryStream();
-                        streamIn6 = new BinaryWriter(mStream6);
+                        mStream = new MemoryStream();
+                        streamIn = new BinaryWriter(mStream);
                         // Command level 2 decides which field groups follow, and the order of the
                         // fields below must not change.
-                        streamIn6.Write((byte)2); // Уровень команды  
+                        streamIn.Write((byte)2); // Уровень команды  
 
                         // Версия 1
-                        IntToStream(streamIn6, (int)(CheckStrings.Register.Price * 100), 7, false); // Цена за единицу товара 
+                        IntToStream(streamIn, (int)(CheckStrings.Register.Price * 100), 7, false); // Цена за единицу товара 
                         // Quantity is scaled by 1000 and money by 100, and casting to int cuts off
                         // extra fractional digits. So a quantity of 1.2345 is sent as 1234.
-                        IntToStream(streamIn6, (int)(CheckStrings.Register.Quantity * 1000), 5, false); // Количество товара 
-                        IntToStream(streamIn6, (int)(CheckStrings.Register.Amount * 100), 7, false); // Стоимость товара 
+                        IntToStream(streamIn, (int)(CheckStrings.Register.Quantity * 1000), 5, false); // Количество товара 
+                        IntToStream(streamIn, (int)(CheckStrings.Register.Amount * 100), 7, false); // Стоимость товара 
 
                         // Turns the tax code into the device rate index. If the rate is missing,
                         // no tax byte is written, so the packet is one byte short, and Error is
                         // set for the check that follows.
                         if (Nalogs.ContainsKey((int)CheckStrings.Register.Tax))
-                            streamIn6.Write(Nalogs[(int)CheckStrings.Register.Tax]); // Налог
+                            streamIn.Write(Nalogs[(int)CheckStrings.Register.Tax]); // Налог
                         else
                         {
                             try { ProcessInitDevice(true, false); } catch { }
@@ -670,15 +669,15 @@ namespace NordeTo
 
                         // The item's extra attribute is always sent as zero here, because it goes
                         // as tag 1191 instead.
-                        IntToStream(streamIn6, 0, 7, false); // Дополнительный реквизит предмета расчета 
+                        IntToStream(streamIn, 0, 7, false); // Дополнительный реквизит предмета расчета 
 
-                        streamIn6.Write((byte)CheckStrings.Register.Department); // Отдел
+                        streamIn.Write((byte)CheckStrings.Register.Department); // Отдел
 
                         // Both the item kind and the payment method must be present at this
                         // format. A missing one drops its byte and sets Error.
                         if (CheckStrings.Register.SignCalculationObject != null)
                         {
-                            IntToStream(streamIn6, CheckStrings.Register.SignCalculationObject.Value, 1, false);//Признак предмета расчета
+                            IntToStream(streamIn, CheckStrings.Register.SignCalculationObject.Value, 1, false);//Признак предмета расчета
                         }
                         else
                         {
@@ -687,26 +686,26 @@ namespace NordeTo
 
                         if (CheckStrings.Register.SignMethodCalculation != null)
                         {
-                            IntToStream(streamIn6, CheckStrings.Register.SignMethodCalculation.Value, 1, false);//Признак способа расчета
+                            IntToStream(streamIn, CheckStrings.Register.SignMethodCalculation.Value, 1, false);//Признак способа расчета
                         }
                         else
                         {
                             Error = "Не указан признак способа расчета! ККТ работает по ФФД 1.05/1.1 Признак обязателен!!";
                         }
                         // Flag 1 when the stated amount is higher than quantity × price.
-                        streamIn6.Write((byte)(RegisterSumm < 0 ? 1 : 0)); // Дополнительное действие после вычисления цены 
-                        IntToStream(streamIn6, 0, 7, false); // Сумма скидки/наценки 
+                        streamIn.Write((byte)(RegisterSumm < 0 ? 1 : 0)); // Дополнительное действие после вычисления цены 
+                        IntToStream(streamIn, 0, 7, false); // Сумма скидки/наценки 
 
                         // Версия 3
-                        streamIn6.Write((byte)0); // Цена товара за пределами чека 
-                        streamIn6.Write((byte)0); // Тип операции 
+                        streamIn.Write((byte)0); // Цена товара за пределами чека 
+                        streamIn.Write((byte)0); // Тип операции 
 
                         // The name is converted to the printer charset and limited to 128
                         // characters.
-                        StringToStream(streamIn6, StrToPrnStr(CheckStrings.Register.Name), -1, -1, 128); // Название товара 
+                        StringToStream(streamIn, StrToPrnStr(CheckStrings.Register.Name), -1, -1, 128); // Название товара 
 
                         // Registers the item using the tags collected since command 234.
-                        retBuf = RunCommand(235, mStream6, false, 0, 5001); // Зарегистрировать фискальную строку  
+                        retBuf = RunCommand(235, mStream, false, 0, 5001); // Зарегистрировать фискальную строку  
                         if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось зарегистрировать фискальную строку"))
                             return;
                     }
@@ -732,40 +731,40 @@ namespace NordeTo
                         decimal RegisterSumm = Math.Round(CheckStrings.Register.Quantity * CheckStrings.Register.Price, 2, MidpointRounding.AwayFromZero) - CheckStrings.Register.Amount;
                         RegisterSumm = Math.Round(RegisterSumm, 2, MidpointRounding.AwayFromZero);
 
-                        mStream6 = new MemoryStream();
-                        streamIn6 = new BinaryWriter(mStream6);
-                        streamIn6.Write((byte)2); // Операция продажи 
+                        mStream = new MemoryStream();
+                        streamIn = new BinaryWriter(mStream);
+                        streamIn.Write((byte)2); // Операция продажи 
 
-                        StringToStream(streamIn6, (CheckStrings.Register.Name), 64, 0, -1); // Название товара 
+                        StringToStream(streamIn, CheckStrings.Register.Name, 64, 0, -1); // Название товара 
 
-                        IntToStream(streamIn6, (int)(CheckStrings.Register.Price * 100), 6, false); // Цена 
-                        IntToStream(streamIn6, (int)(CheckStrings.Register.Quantity * 1000), 5, false); // Количество 
+                        IntToStream(streamIn, (int)(CheckStrings.Register.Price * 100), 6, false); // Цена 
+                        IntToStream(streamIn, (int)(CheckStrings.Register.Quantity * 1000), 5, false); // Количество 
 
-                        streamIn6.Write((byte)1); // Признак способа расчета 
-                        streamIn6.Write((byte)(RegisterSumm < 0 ? 1 : 0)); // Знак дополнительного действия 
+                        streamIn.Write((byte)1); // Признак способа расчета 
+                        streamIn.Write((byte)(RegisterSumm < 0 ? 1 : 0)); // Знак дополнительного действия 
                         // This value may be negative, in which case the sign goes in the byte
                         // before and the amount is sent as a positive number.
-                        IntToStream(streamIn6, (int)(Math.Abs(RegisterSumm) * 100), 6, false); // Сумма дополнительного действия 
+                        IntToStream(streamIn, (int)(Math.Abs(RegisterSumm) * 100), 6, false); // Сумма дополнительного действия 
 
                         if (Nalogs.ContainsKey((int)CheckStrings.Register.Tax))
-                            streamIn6.Write(Nalogs[(int)CheckStrings.Register.Tax]); // Налог
+                            streamIn.Write(Nalogs[(int)CheckStrings.Register.Tax]); // Налог
                         else
                         {
                             try { ProcessInitDevice(true, false); } catch { }
                             Error = string.Format("Ставка налога \"{0}\" не запрограммирована в ККМ", CheckStrings.Register.Tax);
                         }
 
-                        streamIn6.Write((byte)CheckStrings.Register.Department); // Отдел
+                        streamIn.Write((byte)CheckStrings.Register.Department); // Отдел
 
                         // The EAN-13 field is always 16 bytes, and empty means padding only.
                         if (CheckStrings.Register.EAN13 != null && CheckStrings.Register.EAN13 != "")
-                            StringToStream(streamIn6, CheckStrings.Register.EAN13, 16, 0, -1); // EAN-13 
+                            StringToStream(streamIn, CheckStrings.Register.EAN13, 16, 0, -1); // EAN-13 
                         else
-                            StringToStream(streamIn6, "", 16, 0, -1); // EAN-13 
+                            StringToStream(streamIn, "", 16, 0, -1); // EAN-13 
 
-                        streamIn6.Write((byte)0); // Дополнительное действие после вычисления цены 
+                        streamIn.Write((byte)0); // Дополнительное действие после вычисления цены 
 
-                        retBuf = RunCommand(230, mStream6); // Зарегистрировать фискальную строку  
+                        retBuf = RunCommand(230, mStream); // Зарегистрировать фискальную строку  
                         if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось зарегистрировать фискальную строку"))
                             return;
                     }
@@ -791,37 +790,37 @@ namespace NordeTo
                         if (DataCommand.NotPrint == false && CheckStrings.Register.Name != "")
                         {
 
-                            mStream6 = new MemoryStream();
-                            streamIn6 = new BinaryWriter(mStream6);
-                            StringToStream(streamIn6, (CheckStrings.Register.Name), MaxPrintingWidth); // Отобразить название товара 
-                            retBuf = RunCommand(76, mStream6, false, 0, 5001); // Отобразить название товара на GM дисплее 
+                            mStream = new MemoryStream();
+                            streamIn = new BinaryWriter(mStream);
+                            StringToStream(streamIn, CheckStrings.Register.Name, MaxPrintingWidth); // Отобразить название товара 
+                            retBuf = RunCommand(76, mStream, false, 0, 5001); // Отобразить название товара на GM дисплее 
 
                             if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось напечатать название товара"))
                                 return;
                         }
 
-                        mStream6 = new MemoryStream();
-                        streamIn6 = new BinaryWriter(mStream6);
+                        mStream = new MemoryStream();
+                        streamIn = new BinaryWriter(mStream);
 
                         // Only type 0 counts as a sale, and every other type is registered as a
                         // return.
                         if (DataCommand.TypeCheck == 0)
-                            streamIn6.Write((byte)0); // Операция продажи 
+                            streamIn.Write((byte)0); // Операция продажи 
                         else
-                            streamIn6.Write((byte)2); // Операция возврата продажи 
+                            streamIn.Write((byte)2); // Операция возврата продажи 
 
-                        IntToStream(streamIn6, (int)(CheckStrings.Register.Price * 100), 5, false); // Цена 
-                        IntToStream(streamIn6, (int)(CheckStrings.Register.Quantity * 1000), 5, false); // Количество 
+                        IntToStream(streamIn, (int)(CheckStrings.Register.Price * 100), 5, false); // Цена 
+                        IntToStream(streamIn, (int)(CheckStrings.Register.Quantity * 1000), 5, false); // Количество 
 
                         // The return command has no department byte.
                         if (DataCommand.TypeCheck == 0)
                         {
-                            streamIn6.Write((byte)CheckStrings.Register.Department); // Отдел
-                            retBuf = RunCommand(82, mStream6); // Зарегистрировать продажу 
+                            streamIn.Write((byte)CheckStrings.Register.Department); // Отдел
+                            retBuf = RunCommand(82, mStream); // Зарегистрировать продажу 
                         }
                         else
                         {
-                            retBuf = RunCommand(87, mStream6); // Зарегистрировать возврат продажи 
+                            retBuf = RunCommand(87, mStream); // Зарегистрировать возврат продажи 
                         }
 
                         if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось зарегистрировать фискальную строку"))
@@ -835,26 +834,26 @@ namespace NordeTo
                         // the amount differs, for example 99.99 against 100.00.
                         if (CheckStrings.Register.Price != 0 && RegisterSumm != 0)
                         {
-                            mStream6 = new MemoryStream();
-                            streamIn6 = new BinaryWriter(mStream6);
+                            mStream = new MemoryStream();
+                            streamIn = new BinaryWriter(mStream);
 
-                            streamIn6.Write((byte)0); // Режим оплаты (Режим продажи) 
-                            streamIn6.Write((byte)1); // Операция скидка  
-                            streamIn6.Write((byte)1); // Суммовая  
+                            streamIn.Write((byte)0); // Режим оплаты (Режим продажи) 
+                            streamIn.Write((byte)1); // Операция скидка  
+                            streamIn.Write((byte)1); // Суммовая  
 
                             // A positive difference is a discount and a negative one is a markup.
                             // The amount is sent as a positive number.
                             if (RegisterSumm > 0)
-                                streamIn6.Write((byte)0); // Скидка
+                                streamIn.Write((byte)0); // Скидка
                             else
                             {
-                                streamIn6.Write((byte)1); // Наценка
+                                streamIn.Write((byte)1); // Наценка
                                 RegisterSumm = -RegisterSumm;
                             }
 
-                            IntToStream(streamIn6, (int)(RegisterSumm * 100), 5, false); // Сумма скидки
+                            IntToStream(streamIn, (int)(RegisterSumm * 100), 5, false); // Сумма скидки
 
-                            retBuf = RunCommand(67, mStream6); // Зарегистрировать скидку  
+                            retBuf = RunCommand(67, mStream); // Зарегистрировать скидку  
 
                             if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось зарегистрировать фискальную скидку"))
                                 return;
@@ -929,7 +928,7 @@ namespace NordeTo
                 if (CorectionCheck)
                 {
 
-                    decimal buf = 0;
+                    decimal Sum = 0;
 
                     if (FfdVersion >= 2)
                     {
@@ -964,53 +963,53 @@ namespace NordeTo
                         // and 1106, so they fill the same tags as entries 1 and 5.
                         for (int icc = 1; icc <= 8; icc++)
                         {
-                            buf = 0;
+                            Sum = 0;
                             int TegSumTax = -2;
 
                             if (icc == 1)
                             {
-                                buf = DataCommand.SumTax18;
+                                Sum = DataCommand.SumTax18;
                                 TegSumTax = 1102;
                             }
                             else if (icc == 2)
                             {
-                                buf = DataCommand.SumTax10;
+                                Sum = DataCommand.SumTax10;
                                 TegSumTax = 1103;
                             }
                             else if (icc == 3)
                             {
-                                buf = DataCommand.SumTax0;
+                                Sum = DataCommand.SumTax0;
                                 TegSumTax = 1104;
                             }
                             else if (icc == 4)
                             {
-                                buf = DataCommand.SumTaxNone;
+                                Sum = DataCommand.SumTaxNone;
                                 TegSumTax = 1105;
                             }
                             else if (icc == 5)
                             {
-                                buf = DataCommand.SumTax118;
+                                Sum = DataCommand.SumTax118;
                                 TegSumTax = 1106;
                             }
                             else if (icc == 6)
                             {
-                                buf = DataCommand.SumTax110;
+                                Sum = DataCommand.SumTax110;
                                 TegSumTax = 1107;
                             }
                             else if (icc == 7)
                             {
-                                buf = DataCommand.SumTax20;
+                                Sum = DataCommand.SumTax20;
                                 TegSumTax = 1102;
                             }
                             else if (icc == 8)
                             {
-                                buf = DataCommand.SumTax120;
+                                Sum = DataCommand.SumTax120;
                                 TegSumTax = 1106;
                             }
 
-                            if (buf != 0)
+                            if (Sum != 0)
                             {
-                                WriteProp(DataCommand.NotPrint == false, TegSumTax, (int)(buf * 100));
+                                WriteProp(DataCommand.NotPrint == false, TegSumTax, (int)(Sum * 100));
 
                                 if (IsCommandBad(RezultCommand, null, IsOpen, true, "Не удалось закрыть чек"))
                                     return;
@@ -1018,41 +1017,41 @@ namespace NordeTo
                         }
                     }
 
-                    buf = 0;
+                    Sum = 0;
 
                     // The total comes from Amount for format version 2 and later, and from the sum
                     // of all payment kinds for older versions.
                     if (FfdVersion >= 2)
-                        buf = DataCommand.Amount;
+                        Sum = DataCommand.Amount;
                     else
-                        buf = DataCommand.Cash + DataCommand.ElectronicPayment + DataCommand.CashLessType1 + DataCommand.CashLessType2 + DataCommand.CashLessType3 +
+                        Sum = DataCommand.Cash + DataCommand.ElectronicPayment + DataCommand.CashLessType1 + DataCommand.CashLessType2 + DataCommand.CashLessType3 +
                             DataCommand.AdvancePayment + DataCommand.Credit + DataCommand.CashProvision;
 
                     // The total goes in as one line with no name, quantity 1 and tax index 0.
                     // Nalogs[0] throws if rate 0 is not in the table.
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)2); // Операция продажи 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)2); // Операция продажи 
 
-                    StringToStream(streamIn6, "", 64, 0, -1); // Название товара 
+                    StringToStream(streamIn, "", 64, 0, -1); // Название товара 
 
-                    IntToStream(streamIn6, (int)(buf * 100), 6, false); // Цена 
-                    IntToStream(streamIn6, 1000, 5, false); // Количество 
+                    IntToStream(streamIn, (int)(Sum * 100), 6, false); // Цена 
+                    IntToStream(streamIn, 1000, 5, false); // Количество 
 
-                    streamIn6.Write((byte)1); // Признак способа расчета 
-                    streamIn6.Write((byte)1); // Знак дополнительного действия 
-                    IntToStream(streamIn6, (int)(0), 6, false); // Сумма дополнительного действия 
+                    streamIn.Write((byte)1); // Признак способа расчета 
+                    streamIn.Write((byte)1); // Знак дополнительного действия 
+                    IntToStream(streamIn, 0, 6, false); // Сумма дополнительного действия 
 
-                    streamIn6.Write(Nalogs[(int)0]); // Налог
+                    streamIn.Write(Nalogs[0]); // Налог
 
-                    streamIn6.Write((byte)0); // Отдел
+                    streamIn.Write((byte)0); // Отдел
 
-                    StringToStream(streamIn6, "", 16, 0, -1); // EAN-13 
+                    StringToStream(streamIn, "", 16, 0, -1); // EAN-13 
 
-                    streamIn6.Write((byte)0); // Дополнительное действие после вычисления цены 
+                    streamIn.Write((byte)0); // Дополнительное действие после вычисления цены 
 
 
-                    retBuf = RunCommand(230, mStream6); // Зарегистрировать фискальную строку  
+                    retBuf = RunCommand(230, mStream); // Зарегистрировать фискальную строку  
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось зарегистрировать фискальную строку"))
                         return;
                 }
@@ -1065,87 +1064,87 @@ namespace NordeTo
                 #region Оплаты
                 if (DataCommand.ElectronicPayment != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
                     // The type byte depends on the format version. For 2 or later the types are:
                     // electronic 2, advance 3, credit 4, counter-provision 5, cashless 6, 8 and 9.
                     // Cash is always 1.
-                    streamIn6.Write((byte)(FfdVersion >= 2 ? 2 : 2));        // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.ElectronicPayment * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    streamIn.Write((byte)2);        // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.ElectronicPayment * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату наличными"))
                         return;
                 }
 
                 if (DataCommand.AdvancePayment != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
-                    streamIn6.Write((byte)(FfdVersion >= 2 ? 3 : 2));        // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.AdvancePayment * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
+                    streamIn.Write((byte)(FfdVersion >= 2 ? 3 : 2));        // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.AdvancePayment * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату зачетом аванса"))
                         return;
                 }
 
                 if (DataCommand.Credit != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
-                    streamIn6.Write((byte)(FfdVersion >= 2 ? 4 : 3));        // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.Credit * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
+                    streamIn.Write((byte)(FfdVersion >= 2 ? 4 : 3));        // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.Credit * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату кредитом"))
                         return;
                 }
 
                 if (DataCommand.CashProvision != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
-                    streamIn6.Write((byte)(FfdVersion >= 2 ? 5 : 5));        // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.CashProvision * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
+                    streamIn.Write((byte)5);        // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.CashProvision * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату встечным представлением"))
                         return;
                 }
 
                 if (DataCommand.CashLessType1 != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
-                    streamIn6.Write((byte)(FfdVersion >= 2 ? 6 : 2)); // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.CashLessType1 * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
+                    streamIn.Write((byte)(FfdVersion >= 2 ? 6 : 2)); // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.CashLessType1 * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату по карте"))
                         return;
                 }
 
                 if (DataCommand.CashLessType2 != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
-                    streamIn6.Write((byte)(FfdVersion >= 2 ? 8 : 3)); // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.CashLessType2 * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
+                    streamIn.Write((byte)(FfdVersion >= 2 ? 8 : 3)); // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.CashLessType2 * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату кредитом"))
                         return;
                 }
 
                 if (DataCommand.CashLessType3 != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
-                    streamIn6.Write((byte)(FfdVersion >= 2 ? 9 : 4)); // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.CashLessType3 * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
+                    streamIn.Write((byte)(FfdVersion >= 2 ? 9 : 4)); // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.CashLessType3 * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату сертификатом"))
                         return;
                 }
@@ -1153,12 +1152,12 @@ namespace NordeTo
                 // Cash is sent last, after all the other payment kinds.
                 if (DataCommand.Cash != 0)
                 {
-                    mStream6 = new MemoryStream();
-                    streamIn6 = new BinaryWriter(mStream6);
-                    streamIn6.Write((byte)0); // Вид оплаты  
-                    streamIn6.Write((byte)1); // Тип 
-                    IntToStream(streamIn6, (int)(DataCommand.Cash * 100), 5, false); // Сумма 
-                    retBuf = RunCommand(153, mStream6, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
+                    mStream = new MemoryStream();
+                    streamIn = new BinaryWriter(mStream);
+                    streamIn.Write((byte)0); // Вид оплаты  
+                    streamIn.Write((byte)1); // Тип 
+                    IntToStream(streamIn, (int)(DataCommand.Cash * 100), 5, false); // Сумма 
+                    retBuf = RunCommand(153, mStream, false, 0, 5001); // Оплата заданной суммой в заданной валюте 
                     if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалась зарегистрировать оплату наличными"))
                         return;
                 }
@@ -1166,14 +1165,14 @@ namespace NordeTo
 
                 // Closing with cash type 1 and a zero amount adds no new payment and closes on the
                 // payments already sent.
-                mStream6 = new MemoryStream();
-                streamIn6 = new BinaryWriter(mStream6);
-                streamIn6.Write((byte)0); // Вид оплаты 
-                streamIn6.Write((byte)1);   // Тип  
-                IntToStream(streamIn6, 0, 5, false); // Сумма  
+                mStream = new MemoryStream();
+                streamIn = new BinaryWriter(mStream);
+                streamIn.Write((byte)0); // Вид оплаты 
+                streamIn.Write((byte)1);   // Тип  
+                IntToStream(streamIn, 0, 5, false); // Сумма  
 
 
-                retBuf = RunCommand(74, mStream6, true); // Закрыть чек данной суммой  
+                retBuf = RunCommand(74, mStream, true); // Закрыть чек данной суммой  
                 if (IsCommandBad(RezultCommand, retBuf, IsOpen, true, "Не удалось закрыть чек"))
                     return;
 
