@@ -14,10 +14,10 @@ namespace NordeTo
         public override void GetCheckAndSession(RezultCommandKKm RezultCommand, bool IsSessionNumber = true, bool IsCheckNumber = true)
         {
             long CheckNumber = 0;
-            bool OkPrivate = false;
+            bool IsCheckRegisterRead = false;
             if (NewModel)
             {
-                Error = ""; byte[] FptrTag = GetValueInRegistr(52, 0, 0, typeof(byte[]), 0, 0);
+                Error = ""; byte[] CheckRegister = GetValueInRegistr(52, 0, 0, typeof(byte[]), 0, 0);
                 if (Error != "")
                 {
                     // A failed read of register 52 is cleared so the older register 19 is tried
@@ -27,16 +27,16 @@ namespace NordeTo
                 else
                 {
                     // Shorter replies do not count as success, so register 19 is read instead.
-                    if (FptrTag.Length >= 8)
+                    if (CheckRegister.Length >= 8)
                     {
-                        CheckNumber = IntFromStream(FptrTag, 2, 5); ;
+                        CheckNumber = IntFromStream(CheckRegister, 2, 5);
                     }
-                    OkPrivate = FptrTag.Length >= 8;
+                    IsCheckRegisterRead = CheckRegister.Length >= 8;
                 }
             }
-            if (!NewModel | !OkPrivate)
+            if (!NewModel | !IsCheckRegisterRead)
             {
-                CheckNumber = (long)GetValueInRegistr(19, 0, 0, typeof(int), 2, 2); ;
+                CheckNumber = GetValueInRegistr(19, 0, 0, typeof(int), 2, 2);
             }
             if (IsCommandBad(RezultCommand, null, false, false, "Не удалось получить номер чека")) return;
 
@@ -53,7 +53,7 @@ namespace NordeTo
             }
         }
 
-        public void SerCashier(DataCommand DataCommand)
+        public void SetCashier(DataCommand DataCommand)
         {
             if (NewModel && DataCommand.CashierName != null && DataCommand.CashierName != "")
             {

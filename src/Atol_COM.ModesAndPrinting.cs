@@ -57,7 +57,7 @@ namespace NordeTo
                     Kkm.OFD_NumErrorDoc= (buffer[5] <<8)+ buffer[4];
                     try
                     {
-                        Kkm.OFD_DateErrorDoc = new DateTime(buffer[10] + 2000, (int) buffer[11], (int) buffer[12], (int) buffer[13], (int) buffer[14],0);
+                        Kkm.OFD_DateErrorDoc = new DateTime(buffer[10] + 2000, buffer[11], buffer[12], buffer[13], buffer[14],0);
                     }
                     catch
                     {
@@ -108,7 +108,7 @@ namespace NordeTo
             {
                 long saldo = IntFromStream(buffer, 1, 7);                
                 // The balance arrives in hundredths, so 12345 becomes 123.45.
-                RezultCommand.Info.BalanceCash = (decimal)saldo / (decimal)100;
+                RezultCommand.Info.BalanceCash = (decimal)saldo / 100;
             }
             // Errors from the balance query are discarded, and Status is still set to Ok.
             Error = "";
@@ -197,7 +197,7 @@ namespace NordeTo
 
         public bool EnterMode(int pMode)
         {
-            int II;
+            int retries;
             bool isPaperMode, isDateTimeSet, isSoftMode, isSelectShiftMode, isSoftReset, isStatus;
             string error_soob;            
             byte[] buffer, b;
@@ -208,10 +208,10 @@ namespace NordeTo
             if (Error != "")
                 return false;
 
-            II = 2;
+            retries = 2;
             while (true)
             {
-                int ii = 15;
+                int polls = 15;
                 isPaperMode = false;
                 isDateTimeSet = false;
                 isSoftMode = false;
@@ -225,7 +225,7 @@ namespace NordeTo
                     bool isShiftModeClosed = false;
 
                     current_mode = GetMode();
-                    string current_modeStr = ((string)(current_mode[0].ToString() + "." + current_mode[1].ToString()));
+                    string current_modeStr = current_mode[0].ToString() + "." + current_mode[1].ToString();
                     // Mode "1.0" is never taken as already reached, even when mode 1 is requested,
                     // so the device always goes through the status and exit path first.
                     if ((pMode == int.Parse(current_mode[0].ToString())) && (current_mode[1] == '0') && (current_modeStr != "1.0"))
@@ -334,12 +334,12 @@ namespace NordeTo
 
                     // Shift-closing submodes are polled once per second for up to 15 tries, about
                     // 15 s, before the loop gives up waiting and moves on to the exit command.
-                    if(isShiftModeClosed && ii == 0)
+                    if(isShiftModeClosed && polls == 0)
                         break;
-                    if(isShiftModeClosed && ii > 0)
+                    if(isShiftModeClosed && polls > 0)
                     {
                         System.Threading.Thread.Sleep(1000);
-                        ii--;
+                        polls--;
                         continue;
                     }
                     // In the status submodes, one 0x59 request is sent, and a 0x67 answer is
@@ -474,13 +474,13 @@ namespace NordeTo
                                 return false;
                             }
                         }
-                        // II starts at 2, so exit and entry failures get two retries 200 ms apart.
+                        // retries starts at 2, so exit and entry failures get two retries 200 ms apart.
                         // The counter is shared across both retry points of the outer loop.
                         if (buffer[1] != 0)
                         {
-                            if (II > 0)
+                            if (retries > 0)
                             {
-                                II--;
+                                retries--;
                                 System.Threading.Thread.Sleep(200);
                                 continue;
                             }
@@ -508,13 +508,13 @@ namespace NordeTo
                 Error = "";
                 buffer = RunCommand(0x56, writeStream, true, 0, 5001);
                 // An empty reply (Error says why), a zero result code or 0x88 ends the retry loop.
-                // Any other code is retried while II lasts.
+                // Any other code is retried while retries lasts.
                 if ((buffer.Length == 0) || (buffer[1] == 0) || (buffer[1] == 0x88))
                     break;
                 else
-                if (II > 0)
+                if (retries > 0)
                 {
-                    II--;
+                    retries--;
                     System.Threading.Thread.Sleep(200);
                     continue;
                 }
@@ -564,25 +564,25 @@ namespace NordeTo
             MemoryStream writeStreamCommand = new MemoryStream();
             BinaryWriter binWriteStream = new BinaryWriter(writeStreamCommand);
             string barcode = PrintBarCode.Barcode;
-            string sh = "";
+            string chunk = "";
             // Data is sent in chunks of at most 100 characters. For example, 250 characters are
             // sent as 100 with 0xc1, then 100 with 0xc2, then 50 with 0xc2.
             if (barcode.Length > 100)
             {
-                sh = barcode.Substring(0, 100);
+                chunk = barcode.Substring(0, 100);
                 barcode = barcode.Substring(100);
             }
             else
             {
-                sh = barcode;
+                chunk = barcode;
                 barcode = "";
             }
             // Bit 0x80 in the first byte tells the device that more chunks follow. It is cleared
             // on the last chunk.
-            byte beep = (byte)(barcode.Length == 0 ? 0x00 : 0x80);
+            byte continuation = (byte)(barcode.Length == 0 ? 0x00 : 0x80);
             if (PrintBarCode.BarcodeType == "EAN13")
             {
-                binWriteStream.Write((byte)(0x02 + beep));
+                binWriteStream.Write((byte)(0x02 + continuation));
                 binWriteStream.Write((byte)0x02);
                 binWriteStream.Write((byte)0x02);
                 binWriteStream.Write((byte)30);
@@ -600,7 +600,7 @@ namespace NordeTo
             else
             if (PrintBarCode.BarcodeType == "QR")
             {
-                binWriteStream.Write((byte)beep);
+                binWriteStream.Write(continuation);
                 binWriteStream.Write((byte)0x02);
                 binWriteStream.Write((byte)4);
                 binWriteStream.Write((byte)0x00);
@@ -618,7 +618,7 @@ namespace NordeTo
             else
             if (PrintBarCode.BarcodeType == "PDF417")
             {
-                binWriteStream.Write((byte)(0x01 + beep));
+                binWriteStream.Write((byte)(0x01 + continuation));
                 binWriteStream.Write((byte)0x02);
                 binWriteStream.Write((byte)4);
                 binWriteStream.Write((byte)0x00);
@@ -633,7 +633,7 @@ namespace NordeTo
                 binWriteStream.Write((byte)90);
                 binWriteStream.Write((byte)0);
             }
-            StringToStream(binWriteStream, sh, 500, -1, -1);
+            StringToStream(binWriteStream, chunk, 500, -1, -1);
             byte[] rezult = RunCommand(0xc1, writeStreamCommand, true, 0, 5001);
             if (rezult.Length > 0)
             {
@@ -652,22 +652,22 @@ namespace NordeTo
             {
                 writeStreamCommand = new MemoryStream();
                 binWriteStream = new BinaryWriter(writeStreamCommand);
-                sh = "";
+                chunk = "";
                 if (barcode.Length > 100)
                 {
-                    sh = barcode.Substring(0, 100);
+                    chunk = barcode.Substring(0, 100);
                     barcode = barcode.Substring(100);
                 }
                 else
                 {
-                    sh = barcode;
+                    chunk = barcode;
                     barcode = "";
                 }
                 // The continuation flag is recomputed for each chunk after the remainder has been
                 // cut off.
                 binWriteStream.Write((byte)(barcode.Length == 0 ? 0x00 : 0x80));
 
-                StringToStream(binWriteStream, sh, 500, -1, -1);
+                StringToStream(binWriteStream, chunk, 500, -1, -1);
                 rezult = RunCommand(0xc2, writeStreamCommand, true, 0, 5001);
                 if (IsCommandBad(null, rezult, false, false, "Печать ШК: ",false))                
                     return false;                
@@ -738,7 +738,7 @@ namespace NordeTo
                             // For other models, the line width in dots is read from register 24
                             // and converted to bytes, so 384 dots give 48. A short reply prints
                             // nothing and still returns true.
-                            width = (Int16)(IntFromStream(buffer, 3, 2) / (uint)8);
+                            width = (Int16)(IntFromStream(buffer, 3, 2) / 8);
                         }
                         else
                             return true;
@@ -746,7 +746,7 @@ namespace NordeTo
                 }
 
                 ImageBarCode imageBarCode = null;
-                string sb = PrintBarCode.BarcodeType.ToUpper();
+                string barcodeType = PrintBarCode.BarcodeType.ToUpper();
 
                 int x, y, x_code39, y_code39, x_code128, y_code128, x_pdf, y_pdf, x_qr, y_qr;
 
@@ -773,11 +773,11 @@ namespace NordeTo
                 // so the caller sees success.
                 if (mirror != 1)
                 {
-                    if ((sb == "PDF417") || (sb == "QR"))
+                    if ((barcodeType == "PDF417") || (barcodeType == "QR"))
                         return true;//нет возможности печатать квадратные штрих-коды с разворотом            
                 }
 
-                switch (sb)
+                switch (barcodeType)
                 {
                     case "EAN13":
                         imageBarCode = NordeTo.BarCode.GetImageBarCode(PrintBarCode.BarcodeType, PrintBarCode.Barcode,x, y);
@@ -907,7 +907,7 @@ namespace NordeTo
                     buffer = GetValueInRegistr(24, 0, 0, typeof(byte[]), 0, 0);
                     if (buffer.Length >= 6)
                     {
-                        width = (Int16)(IntFromStream(buffer, 3, 2) / (uint)8);
+                        width = (Int16)(IntFromStream(buffer, 3, 2) / 8);
                     }
                     else
                         return true;
@@ -943,7 +943,7 @@ namespace NordeTo
                         // A pixel brighter than 0.5 is white and gives 0, while a darker pixel
                         // gives 1. Pixel k goes into bit k before the reversal below.
                         int p = BarCode.GetBrightness(img[j * 8 + k, i]) > 0.5 ? 0 : 1;
-                        a += (byte)(p << k);
+                        a += p << k;
                     }
                     
                     int n = 0;

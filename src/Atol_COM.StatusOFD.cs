@@ -16,8 +16,8 @@ namespace NordeTo
             if (!NewModel) return;
             Error = "";
             byte[] buf;
-            bool f = PortOpen();
-            if (IsCommandBad(null, null, f, false, "", false)) return;
+            bool isOpen = PortOpen();
+            if (IsCommandBad(null, null, isOpen, false, "", false)) return;
             try
             {
                 Kkm.Fn_Number = GetValueInRegistr(47, 0, 0, typeof(string), 16, 0);
@@ -36,7 +36,7 @@ namespace NordeTo
                     
                 // The operator server settings table is only readable in mode 4. The device is
                 // returned to mode 0 right after.
-                if (!EnterMode(4)) { if (f) PortClose(); return; }
+                if (!EnterMode(4)) { if (isOpen) PortClose(); return; }
                 Kkm.UrlOfd = GetValueInTable(19, 1, 6, typeof(string), 0, false, true).Trim();
                 Kkm.UrlServerOfd = GetValueInTable(19, 1, 1, typeof(string), 0, false, true).Trim();
                 byte[] value = GetValueInTable(19, 1, 2, typeof(byte[]), 2, false, true) as byte[];
@@ -144,10 +144,10 @@ namespace NordeTo
                         Kkm.TaxVariant = "";
                         // Byte 39 is a bit mask of taxation variants. Each set bit among 0..5 adds
                         // its index to a comma list, so 0x05 gives "0,2".
-                        byte nn = buf[39];
+                        byte taxBits = buf[39];
                         for (int i = 0; i <= 5; i++)
                         {
-                            if ((nn >> i & 1) == 1)
+                            if ((taxBits >> i & 1) == 1)
                             {
                                 if (Kkm.TaxVariant != "") Kkm.TaxVariant += ",";
                                 Kkm.TaxVariant += i.ToString();
@@ -167,19 +167,19 @@ namespace NordeTo
                     #region Статус автоматического и принтера при ФФД 1.2
                     if (Kkm.FfdVersion >= 2)
                     {
-                        var jt = ReadPropReg(1057, typeof(byte)) as byte?;
-                        if (jt == null)
+                        var agentSigns = ReadPropReg(1057, typeof(byte)) as byte?;
+                        if (agentSigns == null)
                         {
-                            jt = (byte)0;
+                            agentSigns = (byte)0;
                             Error = "";
                         }
                         Kkm.SignOfAgent = "";
                         for (int i = 0; i <= 6; i++)
                         {
-                            // The nullable int comes from the line above, where jt is forced to 0
-                            // if the read fails. Bits 0..6 then become a comma list of agent
+                            // The nullable int comes from the line above, where agentSigns is forced
+                            // to 0 if the read fails. Bits 0..6 then become a comma list of agent
                             // signs.
-                            int? j = (int?)jt >> i;
+                            int? j = (int?)agentSigns >> i;
                             int? bit = j & 0x01;
                             if (bit == 1)
                             {
@@ -187,13 +187,13 @@ namespace NordeTo
                                 Kkm.SignOfAgent += i.ToString();
                             }
                         }
-                        var jt2 = ReadPropReg(1221, typeof(byte)) as byte?;
-                        if (jt2 == null)
+                        var automaticPrinter = ReadPropReg(1221, typeof(byte)) as byte?;
+                        if (automaticPrinter == null)
                         {
-                            jt2 = (byte)0;
+                            automaticPrinter = (byte)0;
                             Error = "";
                         }
-                        Kkm.PrinterAutomatic = (int)jt2 > 0;
+                        Kkm.PrinterAutomatic = (int)automaticPrinter > 0;
                     }
                     #endregion
 
@@ -252,7 +252,7 @@ namespace NordeTo
                         {
                             // A year byte of 24 gives 2024. An invalid date from the device is
                             // swallowed, and FN_DateEnd stays at DateTime's default.
-                            Kkm.FN_DateEnd = new DateTime(2000 + buf[2], (int)buf[3], (int)buf[4]);
+                            Kkm.FN_DateEnd = new DateTime(2000 + buf[2], buf[3], buf[4]);
                         }
                         catch { }
                     }
@@ -284,7 +284,7 @@ namespace NordeTo
                     Kkm.FN_Status = 0;
                     // Without a storage status, the operator errors, firmware and registration
                     // details are not read at all.
-                    if (f) PortClose();
+                    if (isOpen) PortClose();
                     return;
                 }
                 #endregion
@@ -300,7 +300,7 @@ namespace NordeTo
                     Kkm.OFD_NumErrorDoc = (buf[5] << 8) + buf[4];
                     try
                     {
-                        Kkm.OFD_DateErrorDoc = new DateTime(2000 + buf[10], (int)buf[11], (int)buf[12], (int)buf[13], (int)buf[14], (int)0);
+                        Kkm.OFD_DateErrorDoc = new DateTime(2000 + buf[10], buf[11], buf[12], buf[13], buf[14], 0);
                     }
                     catch { }
                 }
@@ -317,11 +317,11 @@ namespace NordeTo
                 }
 
                 #region Сетевая ошибка
-                int k = GetValueInRegistr(43, 0, 0, typeof(int), 3, 0);
+                int errorCode = GetValueInRegistr(43, 0, 0, typeof(int), 3, 0);
                 // The code is padded to six digits so each two-digit slice lines up. For example,
                 // 20400 becomes "020400", which is network part "02", server part "04" and storage
                 // part "00".
-                string s = k.ToString("D6");
+                string s = errorCode.ToString("D6");
                 StringBuilder sb = new StringBuilder();
                 switch (s.Substring(0, 2))
                 {
@@ -475,11 +475,10 @@ namespace NordeTo
                 #region Информация о регистрации
                 if (ReadInfoGer == true) try
                     {
-                        buf = null;
                         buf = RunCommand(0xA4, new System.IO.MemoryStream(new byte[] { 67, 1 }), true, 0, 5001);
                         // Dates from the device are two-digit years offset from 2000. Any short
                         // reply or out-of-range field throws and is reported through InfoRegKkt.
-                        DateTime dt = new DateTime(2000 + buf[2], (int)buf[3], (int)buf[4], (int)buf[5], (int)buf[6], 0);
+                        DateTime dt = new DateTime(2000 + buf[2], buf[3], buf[4], buf[5], buf[6], 0);
                         // Both document numbers are 32-bit little-endian values, at offsets 42..45
                         // and 46..49.
                         uint fiscalnum = (uint)buf[42] + ((uint)buf[43] << 8) + ((uint)buf[44] << 16) + ((uint)buf[45] << 24);
@@ -496,7 +495,7 @@ namespace NordeTo
                 #endregion
                 // The flag is set only after a full read completes. A later call with Full=true
                 // then skips the costly operator block, until an exception clears the flag.
-                OfdStatusFullRead = Full ? true : false;
+                OfdStatusFullRead = Full;
                 LastReadErrorOFD = DateTime.Now;
             }
             catch
@@ -506,7 +505,7 @@ namespace NordeTo
             }
             // The port is closed only if this call opened it, so a caller that already holds the
             // port open keeps it open.
-            if (f) PortClose();
+            if (isOpen) PortClose();
         }
     }
 }

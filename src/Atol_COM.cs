@@ -61,7 +61,7 @@ namespace NordeTo
 
             // The cashier is set here and set again after the receipt is opened.
             if (DataCommand.IsFiscalCheck)
-                SerCashier(DataCommand);
+                SetCashier(DataCommand);
 
 
             if (NewModel && DataCommand.IsFiscalCheck)
@@ -255,7 +255,7 @@ namespace NordeTo
 
             // The cashier is set again now that the receipt is open.
             if (DataCommand.IsFiscalCheck)
-                SerCashier(DataCommand);
+                SetCashier(DataCommand);
 
             // The address, sender email and place of sale go only on a fiscal receipt that is not
             // a correction, and a failure here is fatal.
