@@ -13,7 +13,7 @@ namespace NordeTo
     // stubs/DreamkasStub.cs keeps the same).
     public partial class Dreamkas : UnitPort
     {
-        public Encoding e886;
+        public Encoding e866;
         // Characters per line by font (the low three bits of a text attribute).
         public int[] PrintingWidth = new int[8];
         // The receipt number in the shift that the next receipt gets, read by GetCheckAndSession.
@@ -23,7 +23,7 @@ namespace NordeTo
         public Dreamkas(SettDevice SettDr, int NumUnit) : base(SettDr, NumUnit)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            e886 = Encoding.GetEncoding(866);
+            e866 = Encoding.GetEncoding(866);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace NordeTo
             Frame.AddRange(Encoding.ASCII.GetBytes(Command.ToString("X2")));
             foreach (string Field in Params)
             {
-                Frame.AddRange(e886.GetBytes(Field ?? ""));
+                Frame.AddRange(e866.GetBytes(Field ?? ""));
                 Frame.Add(0x1C);
             }
             Frame.Add(0x03);
@@ -86,7 +86,7 @@ namespace NordeTo
                     Rez.Add(Ans[1].ToString("X2"));
                     Rez.Add(Encoding.ASCII.GetString(Ans.ToArray(), 2, 2));
                     Rez.Add(Encoding.ASCII.GetString(Ans.ToArray(), 4, 2));
-                    string Body = e886.GetString(Ans.ToArray(), 6, Ans.Count - 7);
+                    string Body = e866.GetString(Ans.ToArray(), 6, Ans.Count - 7);
                     if (Body.EndsWith('\x1C')) Body = Body.Substring(0, Body.Length - 1);
                     if (Ans.Count > 7) Rez.AddRange(Body.Split('\x1C'));
                     PortLogs.Read(string.Join("|", Rez));

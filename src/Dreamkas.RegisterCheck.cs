@@ -7,13 +7,13 @@ namespace NordeTo {
 		[Obfuscation(Feature="virtualization",Exclude=false)]
 		public override void RegisterCheck( DataCommand DataCommand,RezultCommandKKm RezultCommand) {
 			CalkPrintOnPage(this,DataCommand,false);
-			string[] invite=null;
+			string[] Answer=null;
 			Error="";
-			bool op = PortOpen();
-			if (IsCommandBad(RezultCommand,null,op,false,"")) return;
+			bool IsOpen = PortOpen();
+			if (IsCommandBad(RezultCommand,null,IsOpen,false,"")) return;
 			Start();
 			if (!IsInit) ProcessInitDevice(false,false);
-			if (IsCommandBad(RezultCommand,null,op,false,"")) return;
+			if (IsCommandBad(RezultCommand,null,IsOpen,false,"")) return;
 			// Leftovers of any earlier receipt are cleared before a new one is opened.
 			ClearOldCheck();
 			if (DataCommand.IsFiscalCheck) {
@@ -22,22 +22,22 @@ namespace NordeTo {
 				// again, because the receipt can only go ahead once the shift is no longer in that
 				// state.
 				if (SessionOpen==3) {
-					invite=RunCommand(0x21,new string[] {CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN)},10000);
-					if (IsCommandBad(RezultCommand,invite,op,true,"Не удалось закрыть смену")) return;
+					Answer=RunCommand(0x21,new string[] {CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN)},10000);
+					if (IsCommandBad(RezultCommand,Answer,IsOpen,true,"Не удалось закрыть смену")) return;
 					GetSessionStatus();
 				}
 				// If the status is still 3 after the close attempt, the receipt is refused instead
 				// of being sent into a shift the device will not accept.
 				if (DataCommand.IsFiscalCheck&&(SessionOpen==3)) {
 					CreateTextError("56",Error);
-					IsCommandBad(RezultCommand,null,op,true,"Не удалось зарегистрировать документ");
+					IsCommandBad(RezultCommand,null,IsOpen,true,"Не удалось зарегистрировать документ");
 					return;
 				}
 				// A status of 1 means no open shift, so one is opened under the same cashier
 				// before the receipt. This command gets a longer timeout of 60000 ms.
 				if (DataCommand.IsFiscalCheck&&(SessionOpen==1)) {
-					invite=RunCommand(0x23,new string[] {CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN)},60000);
-					if (IsCommandBad(RezultCommand,invite,op,true,"Не удалось открыть смену")) return;
+					Answer=RunCommand(0x23,new string[] {CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN)},60000);
+					if (IsCommandBad(RezultCommand,Answer,IsOpen,true,"Не удалось открыть смену")) return;
 				}
 			}
 
@@ -45,7 +45,7 @@ namespace NordeTo {
 				RezultCommand.MarkingCodeValidation=MarkingCodeValidationFromCheck(DataCommand,true);
 				// A marking-code check that leaves an error stops the whole receipt before
 				// anything is opened on the device.
-				if (IsCommandBad(RezultCommand,null,op,false,"")) return;
+				if (IsCommandBad(RezultCommand,null,IsOpen,false,"")) return;
 			}
 
 			if (DataCommand.IsFiscalCheck) GetCheckAndSession(RezultCommand,true,true);
@@ -57,68 +57,68 @@ namespace NordeTo {
 					DataCommand.TaxVariant=vat[0];
 				}
 			}
-			bool ImPrint=false;
+			bool IsCorrection=false;
 			bool? ITextForPrint=null;
 			// The high bit 0x80 marks a receipt that should not be printed. The low bits carry the
 			// document type: 2 sale, 3 return, 6 and 7 for types 10 and 11, and 1 for a non-fiscal
 			// slip.
-			byte n=((DataCommand.NotPrint==true)?((byte)0x80):((byte)0));
-			int scab=0;
+			byte DocType=(DataCommand.NotPrint==true)?(byte)0x80:(byte)0;
+			int CorrectionFlags=0;
 			if (DataCommand.IsFiscalCheck) {
 				if (DataCommand.TypeCheck==0) {
-					n+=2;
+					DocType+=2;
 				} else if (DataCommand.TypeCheck==1) {
-					n+=3;
+					DocType+=3;
 				} else if (DataCommand.TypeCheck==10) {
-					n+=6;
+					DocType+=6;
 				} else if (DataCommand.TypeCheck==11) {
-					n+=7;
+					DocType+=7;
 				} else if (DataCommand.TypeCheck==2) {
-					ImPrint=true;
-					scab=0;
+					IsCorrection=true;
+					CorrectionFlags=0;
 				} else if (DataCommand.TypeCheck==3) {
-					ImPrint=true;
-					scab=0x0040;
+					IsCorrection=true;
+					CorrectionFlags=0x0040;
 				} else if (DataCommand.TypeCheck==12) {
-					ImPrint=true;
-					scab=0x0002;
+					IsCorrection=true;
+					CorrectionFlags=0x0002;
 				} else if (DataCommand.TypeCheck==13) {
-					ImPrint=true;
-					scab=0x0022;
+					IsCorrection=true;
+					CorrectionFlags=0x0022;
 				} else {
 					Error="Команда не поддерживается оборудованием";
-					if (op) PortClose();
+					if (IsOpen) PortClose();
 					return;
 				}
 			}
 			if (DataCommand.IsFiscalCheck) {
-				if (!ImPrint) {
+				if (!IsCorrection) {
 					//----- Frm_0 ---------------------------------------------------------------------
-					invite=RunCommand(0x30,new string[]{ n.ToString(),"","" +CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN), "",DataCommand.TaxVariant},10000);
-					if (IsCommandBad(RezultCommand,invite,op,false,"Не удалось открыть регистрацию чека")) return;
+					Answer=RunCommand(0x30,new string[]{ DocType.ToString(),"","" +CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN), "",DataCommand.TaxVariant},10000);
+					if (IsCommandBad(RezultCommand,Answer,IsOpen,false,"Не удалось открыть регистрацию чека")) return;
 					//---------------------------------------------------------------------------------
 					ITextForPrint=false;
 				} else {
 					// Example: type 3 (0x40) with a non-zero correction type and TaxVariant "2"
 					// gives 0x40 + 1 + (2 << 2) + 32 = 105.
-					scab+=((DataCommand.CorrectionType!=0)?1:0);  //  Признак формирования операции коррекции 
+					CorrectionFlags+=((DataCommand.CorrectionType!=0)?1:0);  //  Признак формирования операции коррекции 
 					// This throws if TaxVariant is not a number, so the fallback above must leave
 					// a numeric value.
-					scab+=int.Parse(DataCommand.TaxVariant)<<2;  // Признак системы налогообложения 
-					scab+=32;  // Признак коррекции 
+					CorrectionFlags+=int.Parse(DataCommand.TaxVariant)<<2;  // Признак системы налогообложения 
+					CorrectionFlags+=32;  // Признак коррекции 
 					// A single space is sent when there is no base number, so that the field is
 					// never empty.
 					string CorrectionBaseNumber=((DataCommand.CorrectionBaseNumber!=null)&&(DataCommand.CorrectionBaseNumber!="" )?DataCommand.CorrectionBaseNumber:" ");
 					//----- Frm_0x58 ---------------------------------------------------------------------
 					if (Kkm.FfdVersion>=3) {
-						invite=RunCommand(0x58,new string[]{
+						Answer=RunCommand(0x58,new string[]{
 						CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN),
 						"0",
 						"0",
 						"0",
 						"0",
 						"0",
-						scab.ToString(),
+						CorrectionFlags.ToString(),
 						DateToStream(DataCommand.CorrectionBaseDate??new DateTime(2001,1,1)),
 						CorrectionBaseNumber,
 						"",
@@ -131,14 +131,14 @@ namespace NordeTo {
 						""
 						});
 					} else  {
-						invite=RunCommand(0x58,new string[]{
+						Answer=RunCommand(0x58,new string[]{
 						CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN),
 						DecimalToStream(DataCommand.Cash),
 						DecimalToStream( DataCommand.ElectronicPayment + DataCommand.CashLessType1 + DataCommand.CashLessType2 + DataCommand.CashLessType3 ),
 						DecimalToStream(DataCommand.AdvancePayment),
 						DecimalToStream(DataCommand.Credit),
 						DecimalToStream(DataCommand.CashProvision),
-						scab.ToString(),
+						CorrectionFlags.ToString(),
 						DateToStream(DataCommand.CorrectionBaseDate??new DateTime(2001,1,1)),
 						CorrectionBaseNumber,
 						"",
@@ -152,56 +152,56 @@ namespace NordeTo {
 						});
 					}
 					//---------------------------------------------------------------------------------
-					if (IsCommandBad(RezultCommand,invite,op ,true,"Ошибка при закрытии чека:")) return; 
+					if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Ошибка при закрытии чека:")) return; 
 				}
 			} else {
 				// A non-fiscal slip becomes document type 1, or 0x81 when printing is suppressed.
-				n++;
+				DocType++;
 				//----- Frm_0 ---------------------------------------------------------------------
-				invite=RunCommand(0x30,new string[]{n.ToString(),"0", "Слип-чек",""  },10000);
-				if (IsCommandBad(RezultCommand,invite,op,false,"Не удалось открыть регистрацию чека")) return;
+				Answer=RunCommand(0x30,new string[]{DocType.ToString(),"0", "Слип-чек",""  },10000);
+				if (IsCommandBad(RezultCommand,Answer,IsOpen,false,"Не удалось открыть регистрацию чека")) return;
 				//---------------------------------------------------------------------------------
 				ITextForPrint=true;
 			}
 			if ( DataCommand.AgentSign !=null ){
 				//----- Frm_0x57 ------------------------------------------------------------------
-				byte agentSing=(byte)(((int?)(DataCommand.AgentSign==null?(int?)null:(1<<(int)DataCommand.AgentSign))));
+				byte agentSign=(byte)(1<<(int)DataCommand.AgentSign);
 				// The printed caption is only added for FFD version 1.
-				invite=RunCommand(0x57,new string[]{ "1057", "65", ( Kkm.FfdVersion==1?"Признак агента: ":""),"#"+agentSing.ToString() } ,10000);
-				if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось указать признак агента")) return; 
+				Answer=RunCommand(0x57,new string[]{ "1057", "65", ( Kkm.FfdVersion==1?"Признак агента: ":""),"#"+agentSign.ToString() } ,10000);
+				if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Не удалось указать признак агента")) return; 
 				//---------------------------------------------------------------------------------
 			}
 			if ( DataCommand.AgentData !=null ) {	
-				if (!SetAgentData(DataCommand.AgentData,op)) return;
+				if (!SetAgentData(DataCommand.AgentData,IsOpen)) return;
 			}
 			if ( DataCommand.PurveyorData !=null ) {	// Данные о поставщике
-				if (!SetPurveyorData(DataCommand.PurveyorData,op)) return;
+				if (!SetPurveyorData(DataCommand.PurveyorData,IsOpen)) return;
 			}
 			//----------- Дополинтельные свойства в заголовке чека ---------------------------------
-			if ((!ImPrint)&&(DataCommand.IsFiscalCheck)) if (DataCommand.CheckProps!=null) foreach(DataCommand.CheckProp prop in DataCommand.CheckProps) if ( prop.PrintInHeader ) {
-				string ser="";
+			if ((!IsCorrection)&&(DataCommand.IsFiscalCheck)) if (DataCommand.CheckProps!=null) foreach(DataCommand.CheckProp prop in DataCommand.CheckProps) if ( prop.PrintInHeader ) {
+				string Caption="";
 				switch (prop.Teg) {
-					case 1005:ser="Адрес оператора по переводу денежных средств";break;
-					case 1016:ser="ИНН оператора по переводу денежных средств";break;
-					case 1026:ser="Наименование оператора по переводу денежных средств";break;
-					case 1044:ser="Операция банковского агента";break;
-					case 1045:ser="Операция банковского субагента)";break;
-					case 1073:ser="Телефон банковского агента";break;
-					case 1074:ser="Телефон платежного агента";break;
-					case 1075:ser="Телефона оператора по переводу денежных средств";break;
-					case 1082:ser="Телефон банковского субагента";break;
-					case 1083:ser="Телефон платежного субагента";break;
-					case 1119:ser="Телефон оператора по приему платежей";break;
+					case 1005:Caption="Адрес оператора по переводу денежных средств";break;
+					case 1016:Caption="ИНН оператора по переводу денежных средств";break;
+					case 1026:Caption="Наименование оператора по переводу денежных средств";break;
+					case 1044:Caption="Операция банковского агента";break;
+					case 1045:Caption="Операция банковского субагента)";break;
+					case 1073:Caption="Телефон банковского агента";break;
+					case 1074:Caption="Телефон платежного агента";break;
+					case 1075:Caption="Телефона оператора по переводу денежных средств";break;
+					case 1082:Caption="Телефон банковского субагента";break;
+					case 1083:Caption="Телефон платежного субагента";break;
+					case 1119:Caption="Телефон оператора по приему платежей";break;
 				}
 				//----- Frm_0x57 ------------------------------------------------------------------
-				invite=RunCommand(0x57,new string[]{prop.Teg.ToString(),"1",ser+": ",(string)prop.Prop } ,10000);
-				if (IsCommandBad(RezultCommand,null,op ,true,"Ошибка передачи тега "+prop.Teg.ToString()+": ")) return; 
+				Answer=RunCommand(0x57,new string[]{prop.Teg.ToString(),"1",Caption+": ",(string)prop.Prop } ,10000);
+				if (IsCommandBad(RezultCommand,null,IsOpen ,true,"Ошибка передачи тега "+prop.Teg.ToString()+": ")) return; 
 				//---------------------------------------------------------------------------------
 			}
 			//-------------------#1192 Дополнительный реквизит чека (БСО)---------------------------
 			if (DataCommand.IsFiscalCheck) if ((DataCommand.AdditionalAttribute!=null)&&(DataCommand.AdditionalAttribute!="")) {
 				//----- Frm_0x57 ------------------------------------------------------------------
-				invite=RunCommand(0x57,new string[]{ "1192", "1", "Доп. реквизит:", DataCommand.AdditionalAttribute },10000);
+				Answer=RunCommand(0x57,new string[]{ "1192", "1", "Доп. реквизит:", DataCommand.AdditionalAttribute },10000);
 				// Rejection of tag 1192 only adds a warning and clears the error, so the receipt
 				// continues.
 				if (IsCommandBad(RezultCommand,null,false ,false,"")) {
@@ -213,7 +213,7 @@ namespace NordeTo {
 			//---------------------------------------------------------------------------------
 			//------------------ 1084 Дополинтельные произвольные свойства товара -------------
 			int i;
-			if ((!ImPrint)&&(DataCommand.IsFiscalCheck)) if (DataCommand.AdditionalProps!=null) {
+			if ((!IsCorrection)&&(DataCommand.IsFiscalCheck)) if (DataCommand.AdditionalProps!=null) {
 				if (DataCommand.NotPrint==false) {
 					// Custom property slots in table 52 are numbered from 2. The index is
 					// incremented before 0x49 uses it.
@@ -223,8 +223,8 @@ namespace NordeTo {
 						if (!prop.PrintInHeader) break;
 						string[] arr=StrToArrayLen(prop.Prop,72);
 						//----- Frm_0x49 ------------------------------------------------------------------
-						invite=RunCommand(0x49,new string[]{i.ToString(),"1",arr[0],arr[1],arr[2],arr[3] },10000);
-						if (IsCommandBad(RezultCommand,null,op ,true,"Ошибка передачи произвольных полей ")) return; 
+						Answer=RunCommand(0x49,new string[]{i.ToString(),"1",arr[0],arr[1],arr[2],arr[3] },10000);
+						if (IsCommandBad(RezultCommand,null,IsOpen ,true,"Ошибка передачи произвольных полей ")) return; 
 						//---------------------------------------------------------------------------
 						if (prop.PrintInHeader) break;
 					}
@@ -248,34 +248,34 @@ namespace NordeTo {
 					// Fonts 1 and 2 map to 49 and 33, which share a bit with the 0x32 mask, so the
 					// line width is halved. For example, a width of 48 at index 1 gives 24
 					// characters.
-					int p=PrintingWidth[add & 7]/((add & 0x32)>0?2:1);
-					string arr= PrintString.PrintText.Text;
-					arr=GetPringString(arr,p,null);
-					string buf="";
-					// Text longer than the width is cut into pieces of p characters and sent one
+					int Width=PrintingWidth[add & 7]/((add & 0x32)>0?2:1);
+					string Line= PrintString.PrintText.Text;
+					Line=GetPringString(Line,Width,null);
+					string Rest="";
+					// Text longer than the width is cut into pieces of Width characters and sent one
 					// piece per command until nothing is left.
 					do	 {	// Печать строк длиной больше ширины ленты
-						if (arr.Length>p) {
-							buf=arr.Substring(p);
-							arr=arr.Substring(0,p);
+						if (Line.Length>Width) {
+							Rest=Line.Substring(Width);
+							Line=Line.Substring(0,Width);
 						} else {
-							buf="";
+							Rest="";
 						}
 						//----- Frm_0x40 ---------------------------------------------------------------------
-						if (ITextForPrint==true) invite=RunCommand(0x40,new string[]{ arr,add.ToString()} ,10000); 
+						if (ITextForPrint==true) Answer=RunCommand(0x40,new string[]{ Line,add.ToString()} ,10000); 
 						//---------------------------------------------------------------------------
 						//----- Frm_0x49 ---------------------------------------------------------------------
-						else if (ITextForPrint==false) invite=RunCommand(0x49,new string[]{ "0",add.ToString(),arr} ,10000); 
+						else if (ITextForPrint==false) Answer=RunCommand(0x49,new string[]{ "0",add.ToString(),Line} ,10000); 
 						//---------------------------------------------------------------------------
-						if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось напечатать не фискальную строку")) return; 
-						arr=buf;
-					} while (buf!="");
+						if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Не удалось напечатать не фискальную строку")) return; 
+						Line=Rest;
+					} while (Rest!="");
 				}	//	 ---	PrintText
 				 
 				//------------ Регистрация товаров по все фискальным строкам с ненулевым реквизитом количества  -------------
 				if ((DataCommand.IsFiscalCheck)&&(Kkm.FfdVersion>=2)&&(PrintString!=null)&&(PrintString.Register!=null)&&(PrintString.Register.Quantity!=decimal.Zero)) {
 					// Item lines are skipped in corrections on FFD versions before 3.
-					if (ImPrint&&(Kkm.FfdVersion<3)) continue;	// Не печатаем ФС в чеках коррекции 1012
+					if (IsCorrection&&(Kkm.FfdVersion<3)) continue;	// Не печатаем ФС в чеках коррекции 1012
 					
 					// One check line may be split into several registrations, each carrying its
 					// own quantity, price and discount text.
@@ -286,7 +286,7 @@ namespace NordeTo {
 						// index exists for it.
 						if (Nalogs.ContainsKey((int)PrintString.Register.Tax)) tax=Nalogs[(int)PrintString.Register.Tax]; else {
 							Error=$"Ставка налога \"{PrintString.Register.Tax}\" не запрограммирована в ККМ";
-							if (IsCommandBad(RezultCommand,null,op,true,"Не удалось зарегистрировать фискальную строку")) return;
+							if (IsCommandBad(RezultCommand,null,IsOpen,true,"Не удалось зарегистрировать фискальную строку")) return;
 						}
 							string BarCode="";
 							if ((Kkm.FfdVersion>=4)&&(PrintString.Register.GoodCodeData!=null)&&(!string.IsNullOrEmpty(PrintString.Register.GoodCodeData.TryBarCode))) {
@@ -295,7 +295,7 @@ namespace NordeTo {
 								RezultCommandKKm.tMarkingCodeValidation tmarkbarcode=RezultCommand.MarkingCodeValidation.Find(Item=>Item.BarCode==PrintString.Register.GoodCodeData.BarCode);
 								int scw= GetStatusMarkingCode(DataCommand.TypeCheck, PrintString.Register.PackageQuantity);
 								//----- Frm_0x79 ---------------------------------------------------------------------
-								invite=RunCommand(0x79,new string[] {
+								Answer=RunCommand(0x79,new string[] {
 									"15",
 										PrintString.Register.GoodCodeData.TryBarCode,
 										IntToStream(scw),
@@ -305,24 +305,24 @@ namespace NordeTo {
 									} ,10000);
 								//---------------------------------------------------------------------------------
 
-								if (IsCommandBad(RezultCommand,invite,op,true,"Не удалось зарегистрировать код маркировки")) return;
+								if (IsCommandBad(RezultCommand,Answer,IsOpen,true,"Не удалось зарегистрировать код маркировки")) return;
 							}
 							if ((Kkm.FfdVersion<=3)&&(PrintString.Register.GoodCodeData!=null)&&(!string.IsNullOrEmpty(PrintString.Register.GoodCodeData.MarkingCodeBase64))) {
 								byte[] buff=Convert.FromBase64String(PrintString.Register.GoodCodeData.MarkingCodeBase64);
 								foreach(byte p in buff) {
 									// Control bytes and "$" (36) are escaped as "$" followed by
 									// two hex digits, for example 0x1D becomes "$1D". Other bytes
-									// are converted through e886.
-									if ((p<32)||(p==36)) BarCode+="$"+BitConverter.ToString(new byte[] { p }); else BarCode+=e886.GetString(new byte[] { p });
+									// are converted through e866.
+									if ((p<32)||(p==36)) BarCode+="$"+BitConverter.ToString(new byte[] { p }); else BarCode+=e866.GetString(new byte[] { p });
 								}
 							}
 							// The extra item data command is only sent when there is something to
 							// pass.
 							if ((BarCode!="")||(!string.IsNullOrEmpty(PrintString.Register.AdditionalAttribute))||(PrintString.Register.AgentSign!=null)||(PrintString.Register.PurveyorData!=null)) {
-								invite=RunCommand(0x24,new string[] {BarCode,
+								Answer=RunCommand(0x24,new string[] {BarCode,
 									((PrintString.Register.AdditionalAttribute==null)||(PrintString.Register.AdditionalAttribute=="")?"":PrintString.Register.AdditionalAttribute),
 									(PrintString.Register.MeasurementUnit!=null)&&(Kkm.FfdVersion<=3)?PrintString.Register.MeasurementUnit:"",
-									(PrintString.Register.AgentSign!=null)?IntToStream((int)1<<(int)PrintString.Register.AgentSign):"",
+									(PrintString.Register.AgentSign!=null)?IntToStream(1<<(int)PrintString.Register.AgentSign):"",
 									(PrintString.Register.PurveyorData!=null ) &&  (PrintString.Register.PurveyorData.PurveyorVATIN !=null )?PrintString.Register.PurveyorData.PurveyorVATIN :"",
 									(PrintString.Register.PurveyorData!=null ) &&  (PrintString.Register.PurveyorData.PurveyorPhone !=null )?PrintString.Register.PurveyorData.PurveyorPhone :"",
 									(PrintString.Register.PurveyorData!=null ) &&  (PrintString.Register.PurveyorData.PurveyorName !=null )?PrintString.Register.PurveyorData.PurveyorName :"",
@@ -336,7 +336,7 @@ namespace NordeTo {
 								},10000);
 								// A rejected extra-data command does not fail the receipt. Only
 								// warnings are added, naming the fields the device would not take.
-								if (IsCommandBad(null,invite,false,false,"")) {
+								if (IsCommandBad(null,Answer,false,false,"")) {
 									Error="";
 									if (PrintString.Register.GoodCodeData!=null) Warning+="Не поддерживается передача поля GoodCodeData; ";
 									if (!string.IsNullOrEmpty(PrintString.Register.AdditionalAttribute)) Warning+="Не поддерживается передача поля AdditionalAttribute в фискальной строке; ";
@@ -346,7 +346,7 @@ namespace NordeTo {
 							}
 							//------------ Данные о позиции товара  ---------------------------------------------
 							//Frm_0x42
-							invite=RunCommand(0x42,new string[] { PrintString.Register.Name, 
+							Answer=RunCommand(0x42,new string[] { PrintString.Register.Name, 
 								PrintString.Register.EAN13==null?"":PrintString.Register.EAN13, 
 								DecimalToStream(reg.Quantity), 
 								DecimalToStream(reg.Price), 
@@ -362,13 +362,13 @@ namespace NordeTo {
 								PrintString.Register.CustomsDeclaration==null?"":PrintString.Register.CustomsDeclaration,
 								(PrintString.Register.ExciseAmount==null)?DecimalToStream(decimal.Zero):DecimalToStream((decimal)PrintString.Register.ExciseAmount)
 							  },10000); 
-							if (IsCommandBad(null,invite,false ,false,"")) {
+							if (IsCommandBad(null,Answer,false ,false,"")) {
 								// Response code "03" triggers a retry with the shorter field set.
 								// This drops measure, country, customs declaration and excise. Any
 								// other failure on the first attempt stops the receipt.
-								if ((invite!=null)&&(invite[2]=="03")) {
+								if ((Answer!=null)&&(Answer[2]=="03")) {
 									Error="";
-									invite=RunCommand(0x42,new string[] { PrintString.Register.Name, 
+									Answer=RunCommand(0x42,new string[] { PrintString.Register.Name, 
 																	PrintString.Register.EAN13==null?"":PrintString.Register.EAN13, 
 																	DecimalToStream(reg.Quantity), 
 																	DecimalToStream(reg.Price), 
@@ -382,21 +382,21 @@ namespace NordeTo {
 					PrintString.Register.SignCalculationObject.ToString(),
 
 										  },10000); 
-									if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось зарегистрировать фискальную строку")) return;
-								} else if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось зарегистрировать фискальную строку")) return;
+									if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Не удалось зарегистрировать фискальную строку")) return;
+								} else if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Не удалось зарегистрировать фискальную строку")) return;
 							}
 							//---------------------------------------------------------------------------------
 							if (reg.StSkidka!="") {
 								if (DataCommand.NotPrint==false) {
-									invite=RunCommand(0x49,new string[]{ "0","0",reg.StSkidka},10000);
-									if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось напечатать не фискальную строку")) return;
+									Answer=RunCommand(0x49,new string[]{ "0","0",reg.StSkidka},10000);
+									if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Не удалось напечатать не фискальную строку")) return;
 								}
 							}
 					}	//	 ---	Register_Division
 				}	// ---	 Если это Фискальный документ и есть фискальные строки
 				//----- Регистрация товаров по всем фискальным строкам с ненулевым реквизитом количества ------------
 				if ((DataCommand.IsFiscalCheck)&&(Kkm.FfdVersion==1)&&(PrintString!=null)&&(PrintString.Register!=null)&&(PrintString.Register.Quantity!=decimal.Zero)) {
-					if (ImPrint) {
+					if (IsCorrection) {
 						Error="Недопустимо в чеке коррекции фискальные строки!";
 						RezultCommand.Status=ExecuteStatus.Error;
 						return;
@@ -415,9 +415,9 @@ namespace NordeTo {
 					if (prowsum>PrintString.Register.Amount) d=d-0.01M;
 					decimal s=decimal.Round(d*PrintString.Register.Quantity,2,MidpointRounding.AwayFromZero);
 					decimal q=PrintString.Register.Quantity;
-					decimal qrow2=default(decimal);
-					decimal dif2=default(decimal);
-					decimal s2=default(decimal);
+					decimal qrow2=0;
+					decimal dif2=0;
+					decimal s2=0;
 					// The split only happens for quantities above 1. A single unit keeps its
 					// rounded price.
 					if (((s-PrintString.Register.Amount)!=decimal.Zero)&&(PrintString.Register.Quantity>decimal.One)) {
@@ -440,7 +440,7 @@ namespace NordeTo {
 							byte tax=0;
 							if (Nalogs.ContainsKey((int)PrintString.Register.Tax)) tax=Nalogs[(int)PrintString.Register.Tax]; else {
 								Error=$"Ставка налога \"{PrintString.Register.Tax}\" не запрограммирована в ККМ";
-								if (IsCommandBad(RezultCommand,null,op,true,"Не удалось зарегистрировать фискальную строку")) return;
+								if (IsCommandBad(RezultCommand,null,IsOpen,true,"Не удалось зарегистрировать фискальную строку")) return;
 							}
 							//------- Сторнирование ------
 							string stor="0";
@@ -456,7 +456,7 @@ namespace NordeTo {
 								ssum=s-d*q;
 							}
 							//Frm_0x42
-							invite=RunCommand(0x42,new string[] { PrintString.Register.Name, 
+							Answer=RunCommand(0x42,new string[] { PrintString.Register.Name, 
 							PrintString.Register.EAN13==null?"":PrintString.Register.EAN13, 
 							DecimalToStream(q),         // Количество
 							DecimalToStream(d),         // Цена
@@ -467,7 +467,7 @@ namespace NordeTo {
 							 "",                        // Тип лотереи
 							 DecimalToStream(ssum)      // Сумма сторнирования
 							  },10000); 
-							if (IsCommandBad(RezultCommand,invite,op ,true,"Не удалось зарегистрировать фискальную строку")) return;
+							if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Не удалось зарегистрировать фискальную строку")) return;
 							//---------------------------------------------------------------------------------
 						} // if ((d!=decimal.Zero)||(q!=decimal.Zero)) 
 					} // for(int zz=0;zz<2;zz++)
@@ -478,28 +478,28 @@ namespace NordeTo {
 				} 
 			}	// ---- foreach(DataCommand.CheckString PrintString in DataCommand.CheckStrings 
 			//-------------- Дополинтельные *свойства в теле чека ------------------------------------
-			if ((!ImPrint)&&(DataCommand.IsFiscalCheck)) if (DataCommand.CheckProps!=null) foreach(DataCommand.CheckProp prop in DataCommand.CheckProps) if (!prop.PrintInHeader) {
-				string ser="";
+			if ((!IsCorrection)&&(DataCommand.IsFiscalCheck)) if (DataCommand.CheckProps!=null) foreach(DataCommand.CheckProp prop in DataCommand.CheckProps) if (!prop.PrintInHeader) {
+				string Caption="";
 				switch (prop.Teg) {
-					case 1005:ser="Адрес оператора по переводу денежных средств";break;
-					case 1016:ser="ИНН оператора по переводу денежных средств";break;
-					case 1026:ser="Наименование оператора по переводу денежных средств";break;
-					case 1044:ser="Операция банковского агента";break;
-					case 1045:ser="Операция банковского субагента)";break;
-					case 1073:ser="Телефон банковского агента";break;
-					case 1074:ser="Телефон платежного агента";break;
-					case 1075:ser="Телефона оператора по переводу денежных средств";break;
-					case 1082:ser="Телефон банковского субагента";break;
-					case 1083:ser="Телефон платежного субагента";break;
-					case 1119:ser="Телефон оператора по приему платежей";break;
+					case 1005:Caption="Адрес оператора по переводу денежных средств";break;
+					case 1016:Caption="ИНН оператора по переводу денежных средств";break;
+					case 1026:Caption="Наименование оператора по переводу денежных средств";break;
+					case 1044:Caption="Операция банковского агента";break;
+					case 1045:Caption="Операция банковского субагента)";break;
+					case 1073:Caption="Телефон банковского агента";break;
+					case 1074:Caption="Телефон платежного агента";break;
+					case 1075:Caption="Телефона оператора по переводу денежных средств";break;
+					case 1082:Caption="Телефон банковского субагента";break;
+					case 1083:Caption="Телефон платежного субагента";break;
+					case 1119:Caption="Телефон оператора по приему платежей";break;
 				}
 				//----- Frm_0x57 ------------------------------------------------------------------
-				invite=RunCommand(0x57,new string[]{prop.Teg.ToString(),"1",ser+": ",(string)prop.Prop } ,10000);
-				if (IsCommandBad(RezultCommand,null,op ,true,"Ошибка передачи тега "+prop.Teg.ToString()+": ")) return; 
+				Answer=RunCommand(0x57,new string[]{prop.Teg.ToString(),"1",Caption+": ",(string)prop.Prop } ,10000);
+				if (IsCommandBad(RezultCommand,null,IsOpen ,true,"Ошибка передачи тега "+prop.Teg.ToString()+": ")) return; 
 				//---------------------------------------------------------------------------------
 			}
 			//------------------ 1084 Дополинтельные произвольные свойства товара -------------
-			if ((!ImPrint)&&(DataCommand.IsFiscalCheck)) if (DataCommand.AdditionalProps!=null) {
+			if ((!IsCorrection)&&(DataCommand.IsFiscalCheck)) if (DataCommand.AdditionalProps!=null) {
 				if (DataCommand.NotPrint==false) {
 					i=2;
 					foreach(DataCommand.AdditionalProp prop in DataCommand.AdditionalProps) {
@@ -507,8 +507,8 @@ namespace NordeTo {
 						if (prop.PrintInHeader) break;
 						string[] arr=StrToArrayLen(prop.Prop,72);
 						//----- Frm_0x49 ------------------------------------------------------------------
-						invite=RunCommand(0x49,new string[]{i.ToString(),"1",arr[0],arr[1],arr[2],arr[3] },10000);
-						if (IsCommandBad(RezultCommand,null,op ,true,"Ошибка передачи произвольных полей ")) return; 
+						Answer=RunCommand(0x49,new string[]{i.ToString(),"1",arr[0],arr[1],arr[2],arr[3] },10000);
+						if (IsCommandBad(RezultCommand,null,IsOpen ,true,"Ошибка передачи произвольных полей ")) return; 
 						//---------------------------------------------------------------------------
 						break;
 					}
@@ -519,22 +519,22 @@ namespace NordeTo {
 				// Payments are sent with 0x47 for normal receipts. For corrections this only
 				// happens from FFD version 4, because older corrections already carried their
 				// payments in 0x58.
-				if ((!ImPrint)||(Kkm.FfdVersion>=4)) {
+				if ((!IsCorrection)||(Kkm.FfdVersion>=4)) {
 				// Zero payment types are skipped. Cashless kinds are summed into one type-1
 				// payment.
-				if (DataCommand.Cash!= 0) invite=RunCommand(0x47,new string[]{"0",DecimalToStream(DataCommand.Cash), "" },10000);
+				if (DataCommand.Cash!= 0) Answer=RunCommand(0x47,new string[]{"0",DecimalToStream(DataCommand.Cash), "" },10000);
 				//------------------#1081 Безналично---------------
-				if ( DataCommand.ElectronicPayment + DataCommand.CashLessType1 + DataCommand.CashLessType2 + DataCommand.CashLessType3 !=0) invite=RunCommand(0x47,new string[]{"1",DecimalToStream( DataCommand.ElectronicPayment + DataCommand.CashLessType1 + DataCommand.CashLessType2 + DataCommand.CashLessType3 ), "" },10000);
+				if ( DataCommand.ElectronicPayment + DataCommand.CashLessType1 + DataCommand.CashLessType2 + DataCommand.CashLessType3 !=0) Answer=RunCommand(0x47,new string[]{"1",DecimalToStream( DataCommand.ElectronicPayment + DataCommand.CashLessType1 + DataCommand.CashLessType2 + DataCommand.CashLessType3 ), "" },10000);
 				//------------------#1215 Сумма по чеку (БСО) предоплатой (зачетом аванса и/или предыдущего платежа)---------------
-				if (DataCommand.AdvancePayment!=0) 	invite=RunCommand(0x47,new string[]{"13",DecimalToStream(DataCommand.AdvancePayment), "" },10000);
+				if (DataCommand.AdvancePayment!=0) 	Answer=RunCommand(0x47,new string[]{"13",DecimalToStream(DataCommand.AdvancePayment), "" },10000);
 				//------------------#1216 Сумма по чеку (БСО) постоплатой (в кредит)---------------
-				if (DataCommand.Credit!=0) invite=RunCommand(0x47,new string[]{"14",  DecimalToStream(DataCommand.Credit), "" },10000);
+				if (DataCommand.Credit!=0) Answer=RunCommand(0x47,new string[]{"14",  DecimalToStream(DataCommand.Credit), "" },10000);
 				//------------------#1217 Сумма по чеку (БСО) встречным предоставлением---------------
-				if (DataCommand.CashProvision!=0) invite=RunCommand(0x47,new string[]{"15",DecimalToStream(DataCommand.CashProvision), "" },10000);
-				if (IsCommandBad(RezultCommand,null,op,true,"Не удалось передать оплату")) return;
+				if (DataCommand.CashProvision!=0) Answer=RunCommand(0x47,new string[]{"15",DecimalToStream(DataCommand.CashProvision), "" },10000);
+				if (IsCommandBad(RezultCommand,null,IsOpen,true,"Не удалось передать оплату")) return;
 				// Закрытие документа (чека)
 				//Frm_0x31
-				invite=RunCommand(0x31,new string[]{
+				Answer=RunCommand(0x31,new string[]{
 						"0",                                      // Налоговая группа смещения
 						DataCommand.ClientAddress,				  // Адрес получателя (покупателя)
 						"0",                                      // Номер кассира (ID)
@@ -546,48 +546,48 @@ namespace NordeTo {
 						DataCommand.ClientInfo==null?"":DataCommand.ClientInfo,// Данные о получателе (покупателе)
 						DataCommand.ClientINN==null?"":DataCommand.ClientINN// ИНН получателя (покупателя)
 					},10000);
-				if (IsCommandBad(null,invite,false ,false,"")) {
+				if (IsCommandBad(null,Answer,false ,false,"")) {
 					// As with item lines, code "03" retries closing without the buyer,
 					// user-attribute and machine fields; any other failure stops the receipt.
-					if ((invite!=null)&&(invite[2]=="03")) {
+					if ((Answer!=null)&&(Answer[2]=="03")) {
 						Error="";
-						invite=RunCommand(0x31,new string[]{
+						Answer=RunCommand(0x31,new string[]{
 							"0",                                      // Налоговая группа смещения
 							DataCommand.ClientAddress,				  // Адрес получателя (покупателя)
 							"0",                                      // Номер кассира (ID)
 							DataCommand.PlaceMarket==null?"":DataCommand.PlaceMarket// Адрес интернет-магазина
 						},10000);
-						if (IsCommandBad(RezultCommand,invite,op,true,"Ошибка при закрытии чека:")) return; 
-					} else if (IsCommandBad(RezultCommand,invite,op,true,"Ошибка при закрытии чека:")) return;
+						if (IsCommandBad(RezultCommand,Answer,IsOpen,true,"Ошибка при закрытии чека:")) return; 
+					} else if (IsCommandBad(RezultCommand,Answer,IsOpen,true,"Ошибка при закрытии чека:")) return;
 				}
 				// Field 3 of the close response is the receipt number. It is parsed as a number
 				// and throws if it is not numeric.
-				RezultCommand.CheckNumber=long.Parse(invite[3]);
+				RezultCommand.CheckNumber=long.Parse(Answer[3]);
 				RezultCommand.QRCode =GetUrlDoc(true);
 				// OldSessionCheckNumber was filled by GetCheckAndSession before the receipt was
 				// opened.
 				RezultCommand.SessionCheckNumber=(int)OldSessionCheckNumber;
-				if (Kkm.FfdVersion>=4) invite=RunCommand(0x79,new string[] { "3" },10000);
+				if (Kkm.FfdVersion>=4) Answer=RunCommand(0x79,new string[] { "3" },10000);
 				}
 			} else if (!DataCommand.IsFiscalCheck) {
-				invite=RunCommand(0x31,new string[]{"0",""},10000);
-				if (IsCommandBad(RezultCommand,invite,op ,true,"Ошибка при закрытии чека:")) return; 
+				Answer=RunCommand(0x31,new string[]{"0",""},10000);
+				if (IsCommandBad(RezultCommand,Answer,IsOpen ,true,"Ошибка при закрытии чека:")) return; 
 			}
 			//--------------------------------------------------------------------------------	
 			if ((Kkm.FfdVersion>=4)&&(!DataCommand.IsFiscalCheck)) {
 				// A fiscal receipt has sent this above. Errors from this marking-code command are
 				// cleared, so it never fails an already closed receipt.
-				invite=RunCommand(0x79,new string[] { "3" },10000);	// Подтвержднение выведенных из оборота КИЗ
+				Answer=RunCommand(0x79,new string[] { "3" },10000);	// Подтвержднение выведенных из оборота КИЗ
 				Error="";
 			}
 			if (DataCommand.Sound) {
 				// The beep is optional, and its errors are discarded.
-				invite=RunCommand(0x82,new string[]{ "1000"},10000); 
+				Answer=RunCommand(0x82,new string[]{ "1000"},10000); 
 				Error="";
 			}
 			// Leftover errors from optional steps are cleared so that the result reports success.
 			Error = "";
-			if (op) PortClose();
+			if (IsOpen) PortClose();
 			RezultCommand.Status=ExecuteStatus.Ok;
 		}
 	}

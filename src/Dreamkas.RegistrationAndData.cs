@@ -212,14 +212,14 @@ namespace NordeTo
             try
             {
                     //Ответ на запрос документа
-                    Resp = RunCommand((byte)0x78, new string[] { "5", "0", "0" }, 10000, null);
+                    Resp = RunCommand(0x78, new string[] { "5", "0", "0" }, 10000, null);
                     if (IsCommandBad(RezultCommand, Resp, IsConnect, false, "Не удалось получить данные чека"))
                         throw new ArgumentException(Error);
                     string NumKd = Resp[4];
                     string NumFD = "";
                     DateTime date = new DateTime();
                     string FP = "";
-                    Resp = RunCommand((byte)0x78, new string[] { "15", NumKd, "" }, 10000, null);
+                    Resp = RunCommand(0x78, new string[] { "15", NumKd, "" }, 10000, null);
                     //Ответ на запрос тегов документа
                     if (IsCommandBad(null, Resp, false, false, "Ошибка запроса документа"))
                     {
@@ -239,7 +239,7 @@ namespace NordeTo
                         for (int iTegs = 0; iTegs < CountTegs; iTegs++)
                         {
                             //Получаем тег по номеру
-                            Resp = RunCommand((byte)0x78, new string[] { "16", iTegs.ToString(), "" }, 10000, null);
+                            Resp = RunCommand(0x78, new string[] { "16", iTegs.ToString(), "" }, 10000, null);
                             if (IsCommandBad(null, Resp, false, false, "Ошибка запроса документа"))
                                 throw new ArgumentException(Error);
                             // Each tag record starts with a 2-byte tag number at offset 0 and a
@@ -353,7 +353,7 @@ namespace NordeTo
             Kkm.OFD_DateErrorDoc = new DateTime();
             Kkm.OFD_Error = "";
             // Resets the data operator fields first, so a failed read reports no unsent documents.
-            Resp = RunCommand((byte)0x78, new string[] { "7", "0", "0" }, 10000, null);
+            Resp = RunCommand(0x78, new string[] { "7", "0", "0" }, 10000, null);
             if (!IsCommandBad(null, Resp, false, false, "Ошибка чтения TaxVariant!"))
             {
                 Kkm.OFD_NumErrorDoc = IntFromStream(Resp[5]);
@@ -460,7 +460,7 @@ namespace NordeTo
                     RetCounter.Count = (uint)longFromStream(Resp[4]);
                     RetCounter.Sum = DecimalFromStream(Resp[5]);
                     RetCounter.Cash = DecimalFromStream(Resp[6]);
-                    RetCounter.ElectronicPayment = DecimalFromStream(Resp[7]); ;
+                    RetCounter.ElectronicPayment = DecimalFromStream(Resp[7]);
                     RetCounter.AdvancePayment = DecimalFromStream(Resp[8]);
                     RetCounter.Credit = DecimalFromStream(Resp[9]);
                     RetCounter.CashProvision = DecimalFromStream(Resp[10]);

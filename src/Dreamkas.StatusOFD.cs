@@ -57,10 +57,10 @@ namespace NordeTo
                 {
                     // Field 4 is a bit mask of tax systems; each set bit among bits 0..5 adds its
                     // index. For example, mask 5 (bits 0 and 2) gives "0,2".
-                    byte bb1 = byte.Parse(Text[4]);
+                    byte taxBits = byte.Parse(Text[4]);
                     for (int I = 0; I <= 5; I++)
                     {
-                        if ((bb1 >> I & 1) == 1)
+                        if ((taxBits >> I & 1) == 1)
                         {
                             if (Kkm.TaxVariant != "")
                             {
@@ -72,13 +72,13 @@ namespace NordeTo
                     // Field 5 is a flag word. Bits 0..5 are operating modes, bits 8..14 are agent
                     // signs (FFD 2 and up), and bits 6, 7 and 15 are excise, gambling and lottery
                     // signs (FFD 3 and up).
-                    Int64 Const = Int64.Parse(Text[5]);
-                    Kkm.EncryptionMode = (Const & 1L) > 0L;
-                    Kkm.OfflineMode = (Const & 2L) > 0L;
-                    Kkm.AutomaticMode = (Const & 4L) > 0L;
-                    Kkm.ServiceMode = (Const & 8L) > 0L;
-                    Kkm.BSOMode = (Const & 16L) > 0L;
-                    Kkm.InternetMode = (Const & 32L) > 0L;
+                    Int64 Flags = Int64.Parse(Text[5]);
+                    Kkm.EncryptionMode = (Flags & 1L) > 0L;
+                    Kkm.OfflineMode = (Flags & 2L) > 0L;
+                    Kkm.AutomaticMode = (Flags & 4L) > 0L;
+                    Kkm.ServiceMode = (Flags & 8L) > 0L;
+                    Kkm.BSOMode = (Flags & 16L) > 0L;
+                    Kkm.InternetMode = (Flags & 32L) > 0L;
 
 
                     Kkm.AutomaticNumber = GetValueInTable(70, 0, typeof(string)).Trim();
@@ -89,31 +89,31 @@ namespace NordeTo
                     if (Kkm.FfdVersion >= 2)
                     {
                         Kkm.SignOfAgent = "";
-                        if ((Const & (1L << 8)) > 0L)
+                        if ((Flags & (1L << 8)) > 0L)
                         {
                             Kkm.SignOfAgent += (Kkm.SignOfAgent == "" ? "" : ",") + "0";
                         }
-                        if ((Const & (1L << 9)) > 0L)
+                        if ((Flags & (1L << 9)) > 0L)
                         {
                             Kkm.SignOfAgent += (Kkm.SignOfAgent == "" ? "" : ",") + "1";
                         }
-                        if ((Const & (1L << 10)) > 0L)
+                        if ((Flags & (1L << 10)) > 0L)
                         {
                             Kkm.SignOfAgent += (Kkm.SignOfAgent == "" ? "" : ",") + "2";
                         }
-                        if ((Const & (1L << 11)) > 0L)
+                        if ((Flags & (1L << 11)) > 0L)
                         {
                             Kkm.SignOfAgent += (Kkm.SignOfAgent == "" ? "" : ",") + "3";
                         }
-                        if ((Const & (1L << 12)) > 0L)
+                        if ((Flags & (1L << 12)) > 0L)
                         {
                             Kkm.SignOfAgent += (Kkm.SignOfAgent == "" ? "" : ",") + "4";
                         }
-                        if ((Const & (1L << 13)) > 0L)
+                        if ((Flags & (1L << 13)) > 0L)
                         {
                             Kkm.SignOfAgent += (Kkm.SignOfAgent == "" ? "" : ",") + "5";
                         }
-                        if ((Const & (1L << 14)) > 0L)
+                        if ((Flags & (1L << 14)) > 0L)
                         {
                             Kkm.SignOfAgent += (Kkm.SignOfAgent == "" ? "" : ",") + "6";
                         }
@@ -122,19 +122,19 @@ namespace NordeTo
 
                     if (Kkm.FfdVersion >= 3)
                     {
-                        Kkm.SignOfGambling = (Const & (1L << 7)) > 0L;
-                        Kkm.SignOfLottery = (Const & (1L << 15)) > 0L;
-                        Kkm.SaleExcisableGoods = (Const & (1L << 6)) > 0L;
+                        Kkm.SignOfGambling = (Flags & (1L << 7)) > 0L;
+                        Kkm.SignOfLottery = (Flags & (1L << 15)) > 0L;
+                        Kkm.SaleExcisableGoods = (Flags & (1L << 6)) > 0L;
                     }
 
                     if (Kkm.FfdVersion >= 4)
                     {
-                        // Const is reused for field 6, which holds the extra FFD 4 signs; the
+                        // Flags is reused for field 6, which holds the extra FFD 4 signs; the
                         // earlier field 5 flags have already been decoded.
-                        Const = Int64.Parse(Text[6]);
-                        Kkm.SaleMarking = (Const & 2L) > 0L;
-                        Kkm.SignPawnshop = (Const & 4L) > 0L;
-                        Kkm.SignAssurance = (Const & 8L) > 0L;
+                        Flags = Int64.Parse(Text[6]);
+                        Kkm.SaleMarking = (Flags & 2L) > 0L;
+                        Kkm.SignPawnshop = (Flags & 4L) > 0L;
+                        Kkm.SignAssurance = (Flags & 8L) > 0L;
                     }
                 }
                 Kkm.InnOfd = GetValueInTable(71, 0, typeof(string)).Trim();
