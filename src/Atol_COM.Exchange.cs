@@ -64,7 +64,7 @@ namespace NordeTo
             }
             catch (Exception ex)
             {
-                Error = "Ошибка обмена с ККТ: " + Global.GetInnerErrorMessagee(ex);
+                Error = "Ошибка обмена с ККТ: " + Global.GetInnerErrorMessage(ex);
                 PortLogs.Read(Error);
                 return new byte[0];
             }
@@ -424,7 +424,7 @@ namespace NordeTo
         }
 
         /// <summary>A free requisite: name and value as the user requisite (1084: 1085, 1086).</summary>
-        public void WriteAdditionaProp(bool Print, string NameProp, string Prop)
+        public void WriteAdditionalProp(bool Print, string NameProp, string Prop)
         {
             WriteArrProp(Print, 1084, new Dictionary<int, object> { { 1085, NameProp ?? "" }, { 1086, Prop ?? "" } }, 0);
         }

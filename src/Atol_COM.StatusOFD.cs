@@ -8,9 +8,9 @@ namespace NordeTo
         /// <summary>
         /// Reads the storage, operator and firmware state into Kkm. The operator registration block
         /// runs only when Full is set and has not yet been read fully. Registration details are
-        /// read only with ReadInfoGer.
+        /// read only with ReadInfoReg.
         /// </summary>
-        public override void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false)
+        public override void ReadStatusOFD(bool Full = false, bool ReadInfoReg = false, bool NoInit = false)
         {
             // Older models do not support these requests, so they leave Kkm untouched.
             if (!NewModel) return;
@@ -473,7 +473,7 @@ namespace NordeTo
                 #endregion
 
                 #region Информация о регистрации
-                if (ReadInfoGer == true) try
+                if (ReadInfoReg == true) try
                     {
                         buf = RunCommand(0xA4, new System.IO.MemoryStream(new byte[] { 67, 1 }), true, 0, 5001);
                         // Dates from the device are two-digit years offset from 2000. Any short

@@ -416,7 +416,7 @@ namespace NordeTo
                         {
                             if (AdditionalProp.PrintInHeader)
                             {
-                                WriteAdditionaProp(AdditionalProp.Print && DataCommand.NotPrint.Value != true, AdditionalProp.NameProp, AdditionalProp.Prop);
+                                WriteAdditionalProp(AdditionalProp.Print && DataCommand.NotPrint.Value != true, AdditionalProp.NameProp, AdditionalProp.Prop);
                                 if (IsCommandBad(RezultCommand, null, IsOpen, true, "Ошибка передачи произвольных полей: "))
                                     return;
                             }
@@ -446,7 +446,7 @@ namespace NordeTo
                 {
                     string Str = StrToPrnStr(CheckStrings.PrintText.Text);
 
-                    Str = Unit.GetPringString(Str, Width);
+                    Str = Unit.GetPrintString(Str, Width);
 
                     string Str1 = "";
 
@@ -898,7 +898,7 @@ namespace NordeTo
                     {
                         if (!AdditionalProp.PrintInHeader)
                         {
-                            WriteAdditionaProp(AdditionalProp.Print && DataCommand.NotPrint.Value != true, AdditionalProp.NameProp, AdditionalProp.Prop);
+                            WriteAdditionalProp(AdditionalProp.Print && DataCommand.NotPrint.Value != true, AdditionalProp.NameProp, AdditionalProp.Prop);
                             if (IsCommandBad(RezultCommand, null, IsOpen, true, "Ошибка передачи произвольных полей: "))
                                 return;
                         }

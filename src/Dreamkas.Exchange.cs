@@ -96,7 +96,7 @@ namespace NordeTo
             }
             catch (Exception ex)
             {
-                Error = "Ошибка обмена с ККТ: " + Global.GetInnerErrorMessagee(ex);
+                Error = "Ошибка обмена с ККТ: " + Global.GetInnerErrorMessage(ex);
                 return null;
             }
         }
@@ -244,7 +244,7 @@ namespace NordeTo
             return string.IsNullOrEmpty(Val) ? 0 : int.Parse(Val, CultureInfo.InvariantCulture);
         }
 
-        public long longFromStream(string Val)
+        public long LongFromStream(string Val)
         {
             return string.IsNullOrEmpty(Val) ? 0 : long.Parse(Val, CultureInfo.InvariantCulture);
         }

@@ -250,7 +250,7 @@ namespace NordeTo {
 					// characters.
 					int Width=PrintingWidth[add & 7]/((add & 0x32)>0?2:1);
 					string Line= PrintString.PrintText.Text;
-					Line=GetPringString(Line,Width,null);
+					Line=GetPrintString(Line,Width,null);
 					string Rest="";
 					// Text longer than the width is cut into pieces of Width characters and sent one
 					// piece per command until nothing is left.

@@ -457,7 +457,7 @@ namespace NordeTo
                     RetCounter.ReceiptType = chtype;
                     // Response fields 4 to 18 hold the count, sums by payment type, sums by tax
                     // rate and the corrections count and sum.
-                    RetCounter.Count = (uint)longFromStream(Resp[4]);
+                    RetCounter.Count = (uint)LongFromStream(Resp[4]);
                     RetCounter.Sum = DecimalFromStream(Resp[5]);
                     RetCounter.Cash = DecimalFromStream(Resp[6]);
                     RetCounter.ElectronicPayment = DecimalFromStream(Resp[7]);
@@ -470,7 +470,7 @@ namespace NordeTo
                     RetCounter.TaxNo = DecimalFromStream(Resp[14]);
                     RetCounter.Tax120 = DecimalFromStream(Resp[15]);
                     RetCounter.Tax110 = DecimalFromStream(Resp[16]);
-                    RetCounter.CorrectionsCount = (uint)longFromStream(Resp[17]);
+                    RetCounter.CorrectionsCount = (uint)LongFromStream(Resp[17]);
                     RetCounter.CorrectionsSum = DecimalFromStream(Resp[18]);
                     RezultCommand.Сounters.Add(RetCounter);
                 }

@@ -11,7 +11,7 @@ namespace NordeTo
     public partial class Dreamkas: UnitPort
     {
 
-        public override void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false)
+        public override void ReadStatusOFD(bool Full = false, bool ReadInfoReg = false, bool NoInit = false)
         {
             // Remember whether this call opened the port, so it closes only a port it opened
             // itself.
@@ -221,7 +221,7 @@ namespace NordeTo
                 // OFD activity.
                 if (Kkm.OFD_Error == "\r\n") Kkm.OFD_Error = "";
             }
-            if (ReadInfoGer)
+            if (ReadInfoReg)
             {
                 String InfoRegFd = "";
                 DateTime InfoRegDate = new DateTime();
@@ -296,14 +296,14 @@ namespace NordeTo
             String[] Answer = RunCommand(3, new string[] { "2" });
             if (!IsCommandBad(null, Answer, false, false, "Не удалось получить номер чека"))
             {
-                CheckNumber = longFromStream(Answer[6]);
+                CheckNumber = LongFromStream(Answer[6]);
             }
 
             Answer = RunCommand(120, new string[] { "6", "0", "0" });
             if (!IsCommandBad(null, Answer, false, false, "Не удалось получить номер чека"))
             {
                 SessionNumber = IntFromStream(Answer[4]);
-                OldSessionCheckNumber = longFromStream(Answer[5]);
+                OldSessionCheckNumber = LongFromStream(Answer[5]);
             }
 
             if (IsSessionNumber)

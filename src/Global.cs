@@ -22,7 +22,7 @@ namespace NordeTo
         }
 
         // The message of the innermost exception; "" for none.
-        public static string GetInnerErrorMessagee(Exception ex)
+        public static string GetInnerErrorMessage(Exception ex)
         {
             if (ex == null) return "";
             while (ex.InnerException != null)

@@ -197,13 +197,13 @@ namespace NordeTo
                     // retry, is thrown to the caller.
                     if ((Url == "SetParam") && (counter == 1))
                     {
-                        PortLogs.Read("Error pas 1: " + Global.GetInnerErrorMessagee(ex.InnerException));
+                        PortLogs.Read("Error pas 1: " + Global.GetInnerErrorMessage(ex.InnerException));
                         me_Param = false;
                         counter = 2;
                         continue;
                     }
                     else
-                        throw new Exception("Ошибка выполнения команды: " + Global.GetInnerErrorMessagee(ex.InnerException));
+                        throw new Exception("Ошибка выполнения команды: " + Global.GetInnerErrorMessage(ex.InnerException));
                 }
 
                 break;

@@ -326,7 +326,7 @@ namespace NordeTo
         public virtual void GetLineLength(DataCommand DataCommand, RezultCommandKKm RezultCommand) { Error = NotSupported; }
         public virtual void KkmRegOfd(DataCommand DataCommand, RezultCommandKKm RezultCommand) { Error = NotSupported; }
         public virtual void GetCounters(DataCommand DataCommand, RezultСounters RezultCommand) { Error = NotSupported; }
-        public virtual void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false) { Error = NotSupported; }
+        public virtual void ReadStatusOFD(bool Full = false, bool ReadInfoReg = false, bool NoInit = false) { Error = NotSupported; }
         public virtual void GetCheckAndSession(RezultCommandKKm RezultCommand, bool IsSessionNumber = true, bool IsCheckNumber = true) { Error = NotSupported; }
 
         public virtual void GetDataKKT(DataCommand DataCommand, RezultCommandKKm RezultCommand)
@@ -363,7 +363,7 @@ namespace NordeTo
         /// breaks) is filled up to a whole number of Width-sized slices, so that a caller that
         /// sends the result in slices of Width starts each line of the text on a new printed line.
         /// </summary>
-        public static string GetPringString(string Str, int Width, char? FillChar = null)
+        public static string GetPrintString(string Str, int Width, char? FillChar = null)
         {
             if (Str == null) return "";
             if (Width <= 0) return Str;

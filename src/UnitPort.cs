@@ -69,7 +69,7 @@ namespace NordeTo
             catch (Exception ex)
             {
                 PortClose();
-                Error = "Не удалось открыть порт: " + Global.GetInnerErrorMessagee(ex);
+                Error = "Не удалось открыть порт: " + Global.GetInnerErrorMessage(ex);
                 return false;
             }
             return true;
