@@ -93,7 +93,7 @@ namespace NordeTo.Stubs
         int allDocuments;
         int ofdSentUpTo;
         int fnPhase = 3;
-        int taxMask = 3, modes = 32, modes2 = 2;
+        int taxMask = 3, modes = 32, additionalModes = 2;
         OpenDocument open;
         FiscalDocument selected;
         string[] lastCheck;
@@ -396,7 +396,7 @@ namespace NordeTo.Stubs
                         case "4": return new[] { "4", RegNumber };
                         case "7": return new[] { "7", Str(CashBalance) };
                         case "14": return new[] { "14", archive[1].Date.AddMonths(15).ToString("ddMMyy") };
-                        case "23": return new[] { "23", taxMask.ToString(Inv), modes.ToString(Inv), modes2.ToString(Inv) };
+                        case "23": return new[] { "23", taxMask.ToString(Inv), modes.ToString(Inv), additionalModes.ToString(Inv) };
                     }
                     throw new DeviceError("03");
                 case 0x03:
@@ -554,7 +554,7 @@ namespace NordeTo.Stubs
                     // From FFD 1.05 the names and addresses come in the command, not in tables.
                     if (FfdVersion >= 2)
                         for (int i = 0; i < slots.Length && 8 + i < f.Length; i++) tables[slots[i]] = f[8 + i];
-                    if (f.Length > 18) modes2 = Int(F(f, 18));
+                    if (f.Length > 18) additionalModes = Int(F(f, 18));
                     if (f.Length > 19) FfdVersion = Int(F(f, 19));
                     fnPhase = 3;
                     AddDocument(DocumentNumber == 0 ? 1 : 11, when, 0, 0, d =>
