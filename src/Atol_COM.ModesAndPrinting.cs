@@ -30,9 +30,9 @@ namespace NordeTo
             DateTime data = new DateTime();
             try
             {
-                // The year byte is offset from 0x7d0, so 24 becomes 2024. An invalid date leaves
+                // The year byte is offset from 2000, so 24 becomes 2024. An invalid date leaves
                 // data at DateTime.MinValue, which is always earlier than now.
-                data = new DateTime((int)IntFromStream(buffer, 5, 1) + 0x7d0, (int)IntFromStream(buffer, 4, 1), (int)IntFromStream(buffer, 3, 1), (int)IntFromStream(buffer, 6, 1), (int)IntFromStream(buffer, 7, 1), (int)IntFromStream(buffer, 8, 1));
+                data = new DateTime((int)IntFromStream(buffer, 5, 1) + 2000, (int)IntFromStream(buffer, 4, 1), (int)IntFromStream(buffer, 3, 1), (int)IntFromStream(buffer, 6, 1), (int)IntFromStream(buffer, 7, 1), (int)IntFromStream(buffer, 8, 1));
             }
             catch
             {
@@ -78,7 +78,7 @@ namespace NordeTo
                 Kkm.PaperOver = (buff[9] & 8) == 0 ;
                 // Here the date fields run year, month, day, which is the reverse of the day,
                 // month, year order used for register 18 above.
-                Kkm.DateTimeKKT = new DateTime((int)IntFromStream(buff, 3, 1) + 0x7d0, (int)IntFromStream(buff, 4, 1), (int)IntFromStream(buff, 5, 1), (int)IntFromStream(buff, 6, 1), (int)IntFromStream(buff, 7, 1), 0);
+                Kkm.DateTimeKKT = new DateTime((int)IntFromStream(buff, 3, 1) + 2000, (int)IntFromStream(buff, 4, 1), (int)IntFromStream(buff, 5, 1), (int)IntFromStream(buff, 6, 1), (int)IntFromStream(buff, 7, 1), 0);
             }
 
             // With this setting on, running out of paper marks the device as not initialised.
@@ -372,9 +372,8 @@ namespace NordeTo
                         binWriteStream = new BinaryWriter(stream);
                         IntToStream(binWriteStream, now.Day, 1, false);
                         IntToStream(binWriteStream, now.Month, 1, false);
-                        // The year is sent as one byte offset from 0x7d0, which is 2000, so 2024
-                        // is sent as 24.
-                        IntToStream(binWriteStream, now.Year - 0x7d0, 1, false);
+                        // The year is sent as one byte offset from 2000, so 2024 is sent as 24.
+                        IntToStream(binWriteStream, now.Year - 2000, 1, false);
                         b = RunCommand(0x64, stream, true, 0, 5001);
                         if (IsCommandBad(null, b, false, false, "",false))
                         {
