@@ -193,7 +193,7 @@ namespace NordeTo
                             automaticPrinter = (byte)0;
                             Error = "";
                         }
-                        Kkm.PrinterAutomatic = (int)automaticPrinter > 0;
+                        Kkm.PrinterAutomatic = automaticPrinter > 0;
                     }
                     #endregion
 

@@ -94,7 +94,7 @@ namespace NordeTo {
 			if (DataCommand.IsFiscalCheck) {
 				if (!IsCorrection) {
 					//----- Frm_0 ---------------------------------------------------------------------
-					Answer=RunCommand(0x30,new string[]{ DocType.ToString(),"","" +CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN), "",DataCommand.TaxVariant},10000);
+					Answer=RunCommand(0x30,new string[]{ DocType.ToString(),"",CashierToStream(DataCommand.CashierName,DataCommand.CashierVATIN), "",DataCommand.TaxVariant},10000);
 					if (IsCommandBad(RezultCommand,Answer,IsOpen,false,"Не удалось открыть регистрацию чека")) return;
 					//---------------------------------------------------------------------------------
 					ITextForPrint=false;
@@ -354,7 +354,7 @@ namespace NordeTo {
 								"",  
 								PrintString.Register.Department.ToString(),
 								"",
-								Kkm.FfdVersion>=4?IntToStream((int)PrintString.Register.MeasureOfQuantity.Value):"",
+								Kkm.FfdVersion>=4?IntToStream(PrintString.Register.MeasureOfQuantity.Value):"",
 								"",
 								PrintString.Register.SignMethodCalculation.ToString(),
 								PrintString.Register.SignCalculationObject.ToString(),
